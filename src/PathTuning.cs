@@ -1,5 +1,5 @@
 using Components;
-using Components.Navigation;
+using static Components.Navigation;
 using Systems;
 using Unity.Burst;
 using Unity.Collections;

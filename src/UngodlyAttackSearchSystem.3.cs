@@ -21,7 +21,7 @@ using Systems.FightSystems;
 using Systems.GameStateSystems;
 using Systems.UnitDirectControl;
 using Utility;
-using Utility.EnumsStorage;
+using static Utility.EnumsStorage;
 using Utility.NativeContainers;
 
 namespace UngodlyDNO {
@@ -255,7 +255,7 @@ namespace UngodlyDNO {
 						ProcessRegularFightTarget(ref random, ref state);
 					}
 					else if (state.AttackInProgress && state.InAttackInMove) {
-						StopUnit(ref state);
+						StopUnit(ref state, true);
 					}
 				}
 				else if (state.SearchFiler != 0) {
@@ -286,11 +286,11 @@ namespace UngodlyDNO {
 
 					// The chain is a fixed priority order. The first skill that reports handled
 					// ends the chain, and the skills after it are not tried this tick.
-					if (state.SkillEnabled(UnitSkillType.Resurrection) && ProcessCastSkill(ref state, ref random, UnitSkillType.Resurrection))
+					if (state.SkillEnabled(UnitSkillType.Heal) && ProcessCastSkill(ref state, ref random, UnitSkillType.Heal))
 						return true;
-					else if (state.SkillEnabled(UnitSkillType.Berserk) && ProcessCastSkill(ref state, ref random, UnitSkillType.Berserk))
+					else if (state.SkillEnabled(UnitSkillType.EnemyResurrection) && ProcessCastSkill(ref state, ref random, UnitSkillType.EnemyResurrection))
 						return true;
-					else if (state.SkillEnabled(UnitSkillType.HorizonBreaker) && ProcessCastSkill(ref state, ref random, UnitSkillType.HorizonBreaker))
+					else if (state.SkillEnabled(UnitSkillType.AllyResurrection) && ProcessCastSkill(ref state, ref random, UnitSkillType.AllyResurrection))
 						return true;
 					else if (state.SkillEnabled(UnitSkillType.Summon) && ProcessCastSkill(ref state, ref random, UnitSkillType.Summon))
 						return true;

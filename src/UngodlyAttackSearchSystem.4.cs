@@ -1,6 +1,6 @@
 using System.Runtime.CompilerServices;
 using Components;
-using Components.Navigation;
+using static Components.Navigation;
 using Components.RawComponents;
 using Components.Skills;
 using Systems;
@@ -306,10 +306,10 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
                 case UnitSkillType.Summon:
                     found = SearchStateForSummon(ref state, ref random, out foundTarget, out foundPosition, out foundDistanceSq);
                     break;
-                case UnitSkillType.EnemyResurrect:
+                case UnitSkillType.EnemyResurrection:
                     found = SearchCorpseForEnemyResurrect(ref state, out foundTarget, out foundPosition, out foundDistanceSq);
                     break;
-                case UnitSkillType.PlayerResurrect:
+                case UnitSkillType.AllyResurrection:
                     found = SearchCorpseForPlayerResurrect(ref state, out foundTarget, out foundPosition, out foundDistanceSq);
                     break;
                 case UnitSkillType.Meteor:

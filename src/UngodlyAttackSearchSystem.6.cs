@@ -1,7 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Components;
-using Components.Navigation;
+using static Components.Navigation;
 using Components.RawComponents;
 using Components.RawComponents.FightComponents;
 using Components.RawComponents.ResearchComponents;
@@ -19,7 +19,7 @@ using Unity.Jobs;
 using Unity.Mathematics;
 using Unity.Transforms;
 using Utility;
-using Utility.EnumsStorage;
+using static Utility.EnumsStorage;
 
 /// <summary>
 /// AttackSearchSystem + UtilityAI target scoring.
@@ -198,7 +198,7 @@ namespace UngodlyDNO
                         // The target's radius is padded by 0.2. An active cocoon replaces it with
                         // the cocoon radius.
                         var defRadius = unitSize.value.Value.radius + 0.2f;
-                        if (_skillsUtility.HasEnabledSkill(closestTargetEntity, UnitSkillType.CocoonSkill) &&
+                        if (_skillsUtility.HasEnabledSkill(closestTargetEntity, UnitSkillType.Cocoon) &&
                             _cocoonSkillDataDataRO.HasComponent(closestTargetEntity) &&
                             _cocoonSkillDataDataRO[closestTargetEntity].IsInActiveState() && _inCastDataRO.HasComponent(closestTargetEntity))
                         {
@@ -265,7 +265,7 @@ namespace UngodlyDNO
                         StopUnit(ref state, false);
                     }
 
-                    ResetSearchTick(ref state, ref random);
+                    ResetSearchTick(ref state, ref random, false);
                 }
 
                 private void StopUnit(ref CurrentInfo state, bool force)
@@ -579,7 +579,7 @@ namespace UngodlyDNO
                         var distanceSq = distance * distance;
                         var entitySizeData = _unitSizeBaseDataRO[entity];
                         var defRadius = entitySizeData.value.Value.radius + 0.2f;
-                        if (_skillsUtility.HasEnabledSkill(entity, UnitSkillType.CocoonSkill) &&
+                        if (_skillsUtility.HasEnabledSkill(entity, UnitSkillType.Cocoon) &&
                             _cocoonSkillDataDataRO.HasComponent(entity) &&
                             _cocoonSkillDataDataRO[entity].IsInActiveState() && _inCastDataRO.HasComponent(entity))
                         {

@@ -6,14 +6,14 @@ using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
 using Utility;
-using Utility.EnumsStorage;
+using static Utility.EnumsStorage;
 using Components;
 using Components.RawComponents;
 using Components.RawComponents.FightComponents;
 using Components.RawComponents.CastSkillsComponents;
 using Components.Skills;
 using Components.Structs;
-using Components.Navigation;
+using static Components.Navigation;
 using Systems.FightSystems;
 using Systems;
 using Systems.UnitDirectControl;
@@ -53,8 +53,8 @@ namespace UngodlyDNO
                 // If nothing is found these stay Null, zero and MaxValue.
                 foundTargetDistanceSq = float.MaxValue;
 
-                float castRangeMin = state.CastRangeMin(UnitSkillType.Healer);
-                float castRangeMax = state.CastRangeMax(UnitSkillType.Healer);
+                float castRangeMin = state.CastRangeMin(UnitSkillType.Heal);
+                float castRangeMax = state.CastRangeMax(UnitSkillType.Heal);
                 // A zero start means an ally must score above zero to be picked.
                 float bestScore = 0f;
 
@@ -209,8 +209,8 @@ namespace UngodlyDNO
                 if (_corpsesMap.CurrentDetailCount == 0)
                     return false;
 
-                float castRangeMin = state.CastRangeMin(UnitSkillType.EnemyResurrect);
-                float castRangeMax = state.CastRangeMax(UnitSkillType.EnemyResurrect);
+                float castRangeMin = state.CastRangeMin(UnitSkillType.EnemyResurrection);
+                float castRangeMax = state.CastRangeMax(UnitSkillType.EnemyResurrection);
                 // Distances are compared squared to avoid a square root per corpse.
                 float castRangeMaxSq = math.pow(castRangeMax, 2f);
                 bool found = false;
@@ -263,8 +263,8 @@ namespace UngodlyDNO
                 if (_enemyCorpsesMap.CurrentDetailCount == 0 || _populationMaxValue - _populationValue <= 0)
                     return false;
 
-                float castRangeMin = state.CastRangeMin(UnitSkillType.PlayerResuscitate);
-                float castRangeMax = state.CastRangeMax(UnitSkillType.PlayerResuscitate);
+                float castRangeMin = state.CastRangeMin(UnitSkillType.AllyResurrection);
+                float castRangeMax = state.CastRangeMax(UnitSkillType.AllyResurrection);
                 float castRangeMaxSq = math.pow(castRangeMax, 2f);
                 bool found = false;
                 _enemyCorpsesMap.BeginIterateParallel(state.Position.xz, castRangeMax, castRangeMin, _nativeThreadIndex);
@@ -671,15 +671,15 @@ namespace UngodlyDNO
                     // One bit is set for each skill whose skill data component the chunk carries.
                     _castInCooldown = UnitSkillType.None;
                     if (chunk.Has<HealSkillData>(jobData._healSkillDataHandleRO))
-                        _castInCooldown |= UnitSkillType.Healer;
+                        _castInCooldown |= UnitSkillType.Heal;
                     if (chunk.Has<SummonSkillData>(jobData._summonSkillDataHandleRO))
-                        _castInCooldown |= UnitSkillType.SummonSkill;
+                        _castInCooldown |= UnitSkillType.Summon;
                     if (chunk.Has<MeteorCastSkillData>(jobData._meteorCastSkillDataHandleRO))
-                        _castInCooldown |= UnitSkillType.ImpactCast;
+                        _castInCooldown |= UnitSkillType.Meteor;
                     if (chunk.Has<EnemyResurrectionSkillData>(jobData._enemyResurrectionSkillDataHandleRO))
-                        _castInCooldown |= UnitSkillType.EnemyResurrect;
+                        _castInCooldown |= UnitSkillType.EnemyResurrection;
                     if (chunk.Has<PlayerResurrectionSkillData>(jobData._playerResurrectionSkillDataHandleRO))
-                        _castInCooldown |= UnitSkillType.PlayerResuscitate;
+                        _castInCooldown |= UnitSkillType.AllyResurrection;
                     if (chunk.Has<CocoonSkillData>(jobData._cocoonSkillDataHandleRO))
                         _castInCooldown |= UnitSkillType.Cocoon;
                     _hasWayTrackData = chunk.Has<UnitQueueCommand>(jobData._wayTrackDataHandleRO);

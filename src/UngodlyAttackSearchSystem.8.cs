@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using Components;
-using Components.Navigation;
+using static Components.Navigation;
 using Components.RawComponents;
 using Components.RawComponents.CastSkillsComponents;
 using Components.RawComponents.FightComponents;
@@ -36,13 +36,6 @@ namespace UngodlyDNO
             private partial struct CurrentInfo
             {
                 /// <summary>
-                /// Any one of these counts as being in a fight, including when the opposing side
-                /// has no units or buildings at all. This is read at 140, before _noEnemies is
-                /// assigned at 305.
-                /// </summary>
-                public bool InFight => _inAttackInMove || _hasFightTarget || _noEnemies || _isOnTower;
-
-                /// <summary>
                 /// Only the meteor skill has a nonzero minimum. Any other skill type throws, so
                 /// callers must pass a single known flag.
                 /// </summary>
@@ -50,12 +43,12 @@ namespace UngodlyDNO
                 {
                     return skillType switch
                     {
-                        UnitSkillType.HealMany => 0,
-                        UnitSkillType.SummonAnimals => 0,
-                        UnitSkillType.BanditSmog => 0,
-                        UnitSkillType.StasisField => 0,
-                        UnitSkillType.MeteorStorm => IsOnTower ? math.max(_towerMinRange, _meteorCastSkill.castRangeMin) : _meteorCastSkill.castRangeMin,
-                        UnitSkillType.CocoonCast => 0,
+                        UnitSkillType.Heal => 0,
+                        UnitSkillType.Summon => 0,
+                        UnitSkillType.AllyResurrection => 0,
+                        UnitSkillType.EnemyResurrection => 0,
+                        UnitSkillType.Meteor => IsOnTower ? math.max(_towerMinRange, _meteorCastSkill.castRangeMin) : _meteorCastSkill.castRangeMin,
+                        UnitSkillType.Cocoon => 0,
                         _ => throw new NotImplementedException($"'{skillType}' type not implement cast range min!")
                     };
                 }
@@ -67,12 +60,12 @@ namespace UngodlyDNO
                 {
                     return skillType switch
                     {
-                        UnitSkillType.StasisField => _enemyResurrectionSkill.castRangeMax,
-                        UnitSkillType.BanditSmog => _playerResurrectionSkill.castRangeMax,
-                        UnitSkillType.HealMany => _healSKill.castRangeMax,
-                        UnitSkillType.SummonAnimals => _summonSkill.castRangeMax,
-                        UnitSkillType.CocoonCast => _cocoonSkill.castRangeMax,
-                        UnitSkillType.MeteorStorm => IsOnTower ? _meteorCastSkill.castRangeMax * (1f + _towerMaxRangeModify) : _meteorCastSkill.castRangeMax,
+                        UnitSkillType.EnemyResurrection => _enemyResurrectionSkill.castRangeMax,
+                        UnitSkillType.AllyResurrection => _playerResurrectionSkill.castRangeMax,
+                        UnitSkillType.Heal => _healSKill.castRangeMax,
+                        UnitSkillType.Summon => _summonSkill.castRangeMax,
+                        UnitSkillType.Cocoon => _cocoonSkill.castRangeMax,
+                        UnitSkillType.Meteor => IsOnTower ? _meteorCastSkill.castRangeMax * (1f + _towerMaxRangeModify) : _meteorCastSkill.castRangeMax,
                         _ => throw new NotImplementedException($"'{skillType}' type not implement cast range max!")
                     };
                 }

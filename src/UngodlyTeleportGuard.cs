@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using Components;
-using Components.Navigation;
+using static Components.Navigation;
 using Systems;
 using Systems.ComponentSystemGroups;
 using Unity.Burst;

@@ -1,0 +1,115 @@
+// The start: plays the game's, the loader's and the engine's part around the plug-in, driven by a scenario.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Game;
+using MEC;
+using Unity.Mathematics;
+using UngodlyDNO;
+using UnityEngine;
+
+namespace Example;
+
+public sealed class Host
+{
+    public GameWorld Game;
+    public static GameObject PluginObject;
+    readonly TextWriter _out;
+    List<string> _mapRows;
+
+    public Host(TextWriter output) => _out = output;
+
+    /// The loader's part: a config folder under the working folder and the plug-in on its own object. Once per process,
+    /// as the loader does.
+    public static void LoadPlugin()
+    {
+        if (UngodlyPlugin.Instance != null) return;
+        Directory.CreateDirectory(Path.Combine(Environment.CurrentDirectory, "BepInEx", "config"));
+        PluginObject = new GameObject("BepInEx_Manager");
+        UnityEngine.Object.DontDestroyOnLoad(PluginObject);
+        PluginObject.AddComponent<UngodlyPlugin>();
+    }
+
+    /// The game's part: a new battle world from map rows; the old one goes away.
+    public void NewWorld(IEnumerable<string> rows)
+    {
+        Game?.Dispose();
+        Game = GameWorld.Create(rows.ToArray());
+        LoadPlugin();
+    }
+
+    /// The engine's frame, in Unity's order.
+    public void Frame()
+    {
+        EngineLoop.BeginFrame();
+        Timing.RunSegment(Segment.FixedUpdate);
+        EngineLoop.Update();
+        Timing.RunSegment(Segment.Update);
+        Timing.RunSegment(Segment.RealtimeUpdate);
+        EngineLoop.RunPlayerLoopUpdate();
+        if (Game != null && Game.World.IsCreated) Game.Update();
+        EngineLoop.StepCoroutines();
+        EngineLoop.LateUpdate();
+        EngineLoop.OnGUI();
+        Timing.RunSegment(Segment.EndOfFrame);
+        EngineLoop.EndFrame();
+    }
+
+    public void Frames(int n)
+    {
+        for (int i = 0; i < n; i++) Frame();
+    }
+
+    public void Run(TextReader scenario)
+    {
+        string line;
+        while ((line = scenario.ReadLine()) != null) Command(line);
+    }
+
+    public void Command(string line)
+    {
+        if (_mapRows != null)
+        {
+            if (line.Trim() == "end") { NewWorld(_mapRows); _mapRows = null; }
+            else _mapRows.Add(line);
+            return;
+        }
+        var a = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+        if (a.Length == 0 || a[0].StartsWith("#")) return;
+        _out.WriteLine("> " + line.Trim());
+        switch (a[0])
+        {
+            case "map": _mapRows = new List<string>(); break;
+            case "unit":
+                Game.SpawnUnit(a[1], a[2] == "enemy", a[3], F(a[4]), F(a[5]), Opt(a, "hp", -1f), (int)Opt(a, "power", -1f));
+                break;
+            case "corpse": Game.SpawnCorpse(a[1], a[2] == "enemy", F(a[3]), F(a[4])); break;
+            case "order": Game.Order(Game[a[1]], new float2(F(a[2]), F(a[3]))); break;
+            case "heading": Game.SetHeading(Game[a[1]], new float2(F(a[2]), F(a[3]))); break;
+            case "shoot": Game.Shoot(Game[a[1]], Game[a[2]]); break;
+            case "shove": Game.Shove(Game[a[1]], new float2(F(a[2]), F(a[3]))); break;
+            case "key":
+                var keys = a.Skip(1).Select(k => Enum.Parse<KeyCode>(k, true)).ToList();
+                foreach (var k in keys) Input.SetKey(k, true);
+                foreach (var k in Enumerable.Reverse(keys)) Input.SetKey(k, false);
+                break;
+            case "mouse": Input.SetMousePosition(new Vector2(F(a[1]), F(a[2]))); break;
+            case "wheel": Input.SetScroll(F(a[1])); break;
+            case "click": Input.QueueClick(int.Parse(a[1])); break;
+            case "frames": Frames(int.Parse(a[1])); break;
+            case "show":
+                _out.WriteLine(a[1] == "screen" ? GuiRecorder.Print() : Game.Describe(a[1]));
+                break;
+            default: _out.WriteLine("unknown command: " + a[0]); break;
+        }
+    }
+
+    static float F(string s) => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
+
+    static float Opt(string[] a, string name, float fallback)
+    {
+        var p = a.FirstOrDefault(x => x.StartsWith(name + "="));
+        return p == null ? fallback : F(p[(name.Length + 1)..]);
+    }
+}

@@ -1,0 +1,349 @@
+// Stand-in for the game's battle setup: builds the world (groups, systems, singletons, maps, queues) from a text map and spawns units, corpses and shots.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using Components;
+using Components.NativeContainerTrackers;
+using Components.RawComponents;
+using Components.RawComponents.CastSkillsComponents;
+using Components.RawComponents.FightComponents;
+using Components.SharedContainerSingletons;
+using Components.SingletonComponents;
+using Components.Skills;
+using Components.Structs;
+using ScriptableObjectDefinitions;
+using Systems;
+using Systems.ComponentSystemGroups;
+using Systems.FightSystems;
+using Systems.GameStateSystems;
+using Systems.InputSystems;
+using Systems.UnitDirectControl;
+using Unity.Collections;
+using Unity.Core;
+using Unity.Entities;
+using Unity.Mathematics;
+using Unity.Transforms;
+using Utility;
+using Utility.NativeContainers;
+using static Components.Navigation;
+using static Utility.EnumsStorage;
+
+namespace Game;
+
+public sealed class GameWorld : IDisposable
+{
+    public const float DeltaTime = 1f / 60f, WallHeight = 3f;
+    /// Filter of units that search the closest enemy (the game's default search mode).
+    public static readonly UnitSearchFilter DefaultSearchFilter = (UnitSearchFilter)4;
+
+    public World World { get; }
+    public EntityManager EntityManager => World.EntityManager;
+    public GlobalMap FriendlyMap { get; }
+    public GlobalMap EnemyMap { get; }
+    public IReadOnlyDictionary<string, Entity> Names => _names;
+    public double ElapsedTime { get; private set; }
+
+    readonly Dictionary<string, Entity> _names = new();
+    NativeQueue<PathRequest> _friendlyQueue, _enemyQueue;
+    NativeArray<float> _armorMatrix;
+    NativeParallelHashMap<int, Entity> _prefabs;
+    ResearchContainer _research;
+    SkillsContainer _skills;
+    EntityQuery _transforms;
+    int _nextObjectId = 1;
+
+    static readonly Type[] GroupTypes = { typeof(InputGroup), typeof(PhysicsSystemsGroup), typeof(FightGroup), typeof(PathFindingGroup) };
+    static readonly Type[] SystemTypes =
+    {
+        typeof(GameCursorSystem), typeof(PlayerInputSystem), typeof(UnitCollisionSystem), typeof(ObjectSelectionSystem),
+        typeof(AttackSearchSystem), typeof(UnitControlRangeAttackSystem), typeof(DealMeleeDamageSystem), typeof(DealRangeAttackSystem),
+        typeof(ProjectileTrackSystem), typeof(UnitControlMoveSystem), typeof(NavigationRequestSystem), typeof(PathFindingSystem),
+        typeof(MoveSystem), typeof(BuildingPlacementSystem),
+    };
+
+    GameWorld(string[] mapRows)
+    {
+        World = new World("Default World");
+        World.DefaultGameObjectInjectionWorld = World;
+        var em = EntityManager;
+        GameState.CommonState = new() { populationMaxValue = 100 };
+
+        em.CreateEntity(typeof(GameRunningSingleton));
+        em.CreateEntity(typeof(CurrentSessionTimeSingleton));
+        // Damage factor by armour (rows: Unarmored, Light, Heavy) and weapon (columns: Blade, Pierce, Blunt, Magic).
+        _armorMatrix = new NativeArray<float>(new float[] { 1f, 1f, 1f, 1f, 1f, 0.8f, 1.1f, 1f, 0.7f, 0.5f, 1.3f, 1.2f }, Allocator.Persistent);
+        var settings = em.CreateEntity(typeof(CurrentSettingsSingleton));
+        em.SetComponentData(settings, new CurrentSettingsSingleton
+        {
+            globalSettings = new() { data = new GameWorldSettings { armorWeaponMatrixNative = _armorMatrix, waveMeleeEnemySettings = new() { searchRadiusOverride = 6f, searchRect = new float2(8f, 12f) } } }
+        });
+        em.AddComponentData(em.CreateEntity(), new ThreadRandomSingleton { Random = new ThreadRandom(0x2545F491u) });
+        _prefabs = new NativeParallelHashMap<int, Entity>(16, Allocator.Persistent);
+        em.AddComponentData(em.CreateEntity(), new PrefabsMapSingleton { prefabsMap = _prefabs });
+
+        _research = ResearchContainer.Create();
+        em.AddComponentData(em.CreateEntity(), new ResearchContainerSingleton { container = _research });
+        SharedNativeContainersUtility.Register<ResearchContainerSingleton>(_research);
+        _skills = SkillsContainer.Create();
+        em.CreateEntity(typeof(SkillsContainerSingleton));
+        SharedNativeContainersUtility.Register<SkillsContainerSingleton>(_skills);
+        FriendlyMap = GlobalMap.FromRows(mapRows);
+        EnemyMap = GlobalMap.FromRows(mapRows);
+        em.CreateEntity(typeof(GlobalMapFriendlySingleton));
+        em.CreateEntity(typeof(GlobalMapEnemySingleton));
+        SharedNativeContainersUtility.Register<GlobalMapFriendlySingleton>(FriendlyMap);
+        SharedNativeContainersUtility.Register<GlobalMapEnemySingleton>(EnemyMap);
+        _friendlyQueue = new NativeQueue<PathRequest>(Allocator.Persistent);
+        _enemyQueue = new NativeQueue<PathRequest>(Allocator.Persistent);
+        SharedNativeQueue<PathRequest>.Register<PathRequestQueue>(_friendlyQueue);
+        SharedNativeQueue<PathRequest>.Register<PathRequestQueueEnemy>(_enemyQueue);
+
+        foreach (var t in GroupTypes) World.GetOrCreateSystem(t);
+        foreach (var t in SystemTypes)
+        {
+            var system = World.GetOrCreateSystem(t);
+            var group = t.GetCustomAttribute<UpdateInGroupAttribute>()?.GroupType ?? typeof(InputGroup);
+            ((ComponentSystemGroup)World.GetExistingSystem(group)).AddSystemToUpdateList(system);
+        }
+        foreach (var t in GroupTypes) ((ComponentSystemGroup)World.GetExistingSystem(t)).SortSystems();
+
+        _transforms = em.CreateEntityQuery(ComponentType.ReadOnly<Translation>(), ComponentType.ReadOnly<Rotation>(), ComponentType.ReadWrite<LocalToWorld>());
+        BuildWalls(mapRows);
+    }
+
+    public static GameWorld Create(string[] mapRows) => new(mapRows);
+
+    /// '#' cells become projectile obstacles, one box per horizontal run of cells.
+    void BuildWalls(string[] rows)
+    {
+        var em = EntityManager;
+        var root = em.CreateEntity(typeof(Translation), typeof(LocalToWorld));
+        em.SetComponentData(root, new LocalToWorld { Value = float4x4.identity });
+        for (int r = 0; r < rows.Length; r++)
+            for (int c = 0; c < rows[r].Length; c++)
+            {
+                if (rows[r][c] != '#') continue;
+                int start = c;
+                while (c + 1 < rows[r].Length && rows[r][c + 1] == '#') c++;
+                float2 a = FriendlyMap.CellCenter(new int2(start, r)), b = FriendlyMap.CellCenter(new int2(c, r));
+                float cell = FriendlyMap.CellSize;
+                var wall = em.CreateEntity(typeof(ProjectileObstacleBase), typeof(LocalToWorld), typeof(Parent));
+                em.SetComponentData(wall, new ProjectileObstacleBase { enabled = true });
+                em.SetComponentData(wall, new Parent { Value = root });
+                em.SetComponentData(wall, new LocalToWorld
+                {
+                    Value = float4x4.TRS(new float3((a.x + b.x) / 2f, WallHeight / 2f, a.y), quaternion.identity, new float3(b.x - a.x + cell, WallHeight, cell))
+                });
+            }
+    }
+
+    /// kind: melee | ranged | healer | resurrector | citizen. hp: current health (-1 = the kind's maximum); power: powerLevel (-1 = the kind's).
+    public Entity SpawnUnit(string name, bool enemy, string kind, float x, float z, float hp = -1, int power = -1)
+    {
+        var k = UnitKind.Get(kind);
+        var em = EntityManager;
+        var e = em.CreateEntity(typeof(Translation), typeof(Rotation), typeof(LocalToWorld), typeof(MoveHeading), typeof(AgentBase),
+            typeof(AgentTarget), typeof(AgentStatus), typeof(AgentCache), typeof(UnitSizeBase), typeof(Health), typeof(HealthBase),
+            typeof(ObjectId), typeof(ArmorData), typeof(UnitFightState));
+        var unit = k.Unit;
+        if (power >= 0) unit.powerLevel = power;
+        float maxHp = hp > k.MaxHealth ? hp : k.MaxHealth;
+        em.SetComponentData(e, new Translation { Value = new float3(x, 0f, z) });
+        em.SetComponentData(e, new Rotation { Value = quaternion.identity });
+        em.SetComponentData(e, new AgentBase { data = new() { speed = k.Speed } });
+        em.SetComponentData(e, new AgentStatus { CurrentStatus = PathRequestStatus.NoTarget, PathId = -1 });
+        em.SetComponentData(e, new AgentTarget { RequestPosition = new float2(x, z), TargetPosition = new float2(x, z) });
+        em.SetComponentData(e, new UnitSizeBase { value = BlobAssetReference<UnitSizeBaseData>.Create(k.Size) });
+        em.SetComponentData(e, new Health { currentHealth = hp >= 0 ? hp : maxHp });
+        em.SetComponentData(e, new HealthBase { value = BlobAssetReference<HealthBaseData>.Create(new HealthBaseData { maxHealth = maxHp }) });
+        em.SetComponentData(e, new ObjectId { value = _nextObjectId++ });
+        em.SetComponentData(e, new ArmorData { type = k.Armor });
+        if (enemy) em.AddComponentData(e, new Enemy { value = BlobAssetReference<Enemy.EnemyData>.Create(new Enemy.EnemyData { loiteringDelayTimeRange = new float2(2f, 5f) }) });
+        if (k.Citizen) em.AddComponent<Citizen>(e);
+        else
+        {
+            em.AddComponent<Unit>(e);
+            em.AddComponentData(e, new UnitBase { value = BlobAssetReference<UnitBaseData>.Create(unit) });
+            em.AddComponentData(e, new UnitSearchFilterState { currentFilter = DefaultSearchFilter });
+            em.AddComponentData(e, new AttackCooldown { value = unit.attackRate });
+            if (!enemy) GameState.CommonState.populationValue++;
+        }
+        switch (k.Role)
+        {
+            case UnitKind.Roles.Melee: em.AddComponent<MeleeUnit>(e); break;
+            case UnitKind.Roles.Ranged:
+                em.AddComponent<RangeUnit>(e);
+                em.AddComponentData(e, new ProjectileDataBase { value = BlobAssetReference<ProjectileData>.Create(k.Projectile) });
+                break;
+            case UnitKind.Roles.Caster: em.AddComponent<CastOnlyUnit>(e); break;
+        }
+        if (k.Heals || k.Raises) AddSkills(e, enemy, k);
+        SyncTransform(e);
+        _names[name] = e;
+        return e;
+    }
+
+    /// Casters carry SkillsData (auto-cast on) and a caster tag; the skill's settings go to the skills container.
+    void AddSkills(Entity e, bool enemy, UnitKind k)
+    {
+        var em = EntityManager;
+        var names = k.Heals ? UnitKind.HealNames : enemy ? UnitKind.EnemyRaiseNames : UnitKind.PlayerRaiseNames;
+        em.AddComponentData(e, new SkillsData { autoCastSkills = names });
+        if (k.Heals)
+        {
+            em.AddComponent<Healer>(e);
+            _skills.SetSkill(e, names, new HealerSkill { castRangeMax = k.CastRange, cooldown = k.Cooldown });
+        }
+        else if (enemy)
+        {
+            em.AddComponent<EnemyResurrector>(e);
+            _skills.SetSkill(e, names, new EnemyResurrectionSkill { castRangeMax = k.CastRange, cooldown = k.Cooldown });
+        }
+        else
+        {
+            em.AddComponent<PlayerResurrector>(e);
+            _skills.SetSkill(e, names, new PlayerResurrectionSkill { castRangeMax = k.CastRange, cooldown = k.Cooldown });
+        }
+    }
+
+    /// A dead unit whose body can be raised (a corpse the game has finished processing).
+    public Entity SpawnCorpse(string name, bool enemy, float x, float z)
+    {
+        var em = EntityManager;
+        var k = UnitKind.Get("melee");
+        var e = em.CreateEntity(typeof(Translation), typeof(Rotation), typeof(LocalToWorld), typeof(Unit), typeof(Health), typeof(DeadProcessed));
+        em.SetComponentData(e, new Translation { Value = new float3(x, 0f, z) });
+        em.SetComponentData(e, new Rotation { Value = quaternion.identity });
+        em.AddComponentData(e, new Dead((float)ElapsedTime, false));
+        em.AddComponentData(e, new UnitBase { value = BlobAssetReference<UnitBaseData>.Create(k.Unit) });
+        em.AddComponentData(e, new UnitSizeBase { value = BlobAssetReference<UnitSizeBaseData>.Create(k.Size) });
+        if (enemy) em.AddComponentData(e, new Enemy { value = BlobAssetReference<Enemy.EnemyData>.Create(default) });
+        SyncTransform(e);
+        _names[name] = e;
+        return e;
+    }
+
+    /// The game asks a path for the unit: stamps the request on its agent and queues it on its side's queue.
+    public void Order(Entity e, float2 to)
+    {
+        var em = EntityManager;
+        var target = em.GetComponentData<AgentTarget>(e);
+        var status = em.GetComponentData<AgentStatus>(e);
+        default(Navigation).Request(to, ref target, ref status);
+        em.SetComponentData(e, target);
+        em.SetComponentData(e, status);
+        (em.HasComponent<Enemy>(e) ? _enemyQueue : _friendlyQueue).Enqueue(new PathRequest
+        {
+            agent = e, from = em.GetComponentData<Translation>(e).Value.xz, to = to, requestFrame = status.RequestFrame
+        });
+    }
+
+    /// The unit walks with this velocity (units/s) until stopped; any path it followed is dropped.
+    public void SetHeading(Entity e, float2 velocity)
+    {
+        var em = EntityManager;
+        var target = em.GetComponentData<AgentTarget>(e);
+        var status = em.GetComponentData<AgentStatus>(e);
+        default(Navigation).ForceStop(ref target, ref status);
+        em.SetComponentData(e, target);
+        em.SetComponentData(e, status);
+        var heading = em.GetComponentData<MoveHeading>(e);
+        heading.lastHeading = velocity;
+        heading.speed = math.length(velocity);
+        em.SetComponentData(e, heading);
+    }
+
+    /// A projectile has just left the shooter's weapon on the arc aimed at the target's current position.
+    public Entity Shoot(Entity shooter, Entity target)
+    {
+        var em = EntityManager;
+        float3 muzzle = em.GetComponentData<Translation>(shooter).Value + new float3(0f, 1f, 0f);
+        float3 aim = em.GetComponentData<Translation>(target).Value;
+        float speed = UnitKind.ProjectileSpeed;
+        float2 flat = aim.xz - muzzle.xz;
+        float dist = math.max(math.length(flat), 0.01f), time = dist / speed;
+        float gravity = 0f, vy = 0f;
+        UtilityMethods.CalculateGravityAndYVelocity(ref gravity, ref vy, muzzle.y, aim.y, math.max(muzzle.y, aim.y) + 0.1f * dist + 0.5f, time);
+        var projectile = em.CreateEntity(typeof(Translation), typeof(ProjectileFlyData));
+        em.SetComponentData(projectile, new Translation { Value = muzzle });
+        em.SetComponentData(projectile, new ProjectileFlyData
+        {
+            sourceEntity = shooter, spawnPosition = muzzle, gravity = gravity,
+            velocity = new float3(flat.x / dist * speed, vy, flat.y / dist * speed), unitSkillType = UnitSkillType.None
+        });
+        var cooldown = em.HasComponent<AttackCooldown>(shooter) ? em.GetComponentData<AttackCooldown>(shooter) : default;
+        cooldown.value = 0f;
+        cooldown.fixedShootTargetPoint = aim;
+        cooldown.fixedProjectileSpeed = speed;
+        em.AddComponentData(shooter, cooldown);
+        em.AddComponentData(shooter, new FightTarget(target));
+        return projectile;
+    }
+
+    /// The game's collision pass snaps the unit by delta in the next frame.
+    public void Shove(Entity e, float2 delta) => UnitCollisionSystem.Shove(e, delta);
+
+    public Entity this[string name] => _names[name];
+    public string NameOf(Entity e) => e == Entity.Null ? "-" : _names.FirstOrDefault(p => p.Value == e).Key ?? e.ToString();
+
+    /// One line for the `show` command.
+    public string Describe(string name)
+    {
+        if (!_names.TryGetValue(name, out var e) || !EntityManager.Exists(e)) return name + ": no such unit";
+        var em = EntityManager;
+        var sb = new StringBuilder(name);
+        var p = em.GetComponentData<Translation>(e).Value;
+        sb.Append($" pos=({p.x:0.00},{p.z:0.00})");
+        if (em.HasComponent<Health>(e)) sb.Append($" hp={em.GetComponentData<Health>(e).currentHealth:0.#}");
+        if (em.HasComponent<FightTarget>(e)) sb.Append(" target=" + NameOf(em.GetComponentData<FightTarget>(e).Target));
+        if (em.HasComponent<CastTarget>(e)) { var c = em.GetComponentData<CastTarget>(e); sb.Append($" cast={NameOf(c.target)}/{c.skillType}"); }
+        if (em.HasComponent<AgentStatus>(e))
+        {
+            var s = em.GetComponentData<AgentStatus>(e);
+            var t = em.GetComponentData<AgentTarget>(e);
+            sb.Append($" path={s.PathId}/{s.CurrentStatus}{(s.RequestInProgress ? "+req" : "")} to=({t.TargetPosition.x:0.00},{t.TargetPosition.y:0.00})");
+        }
+        if (em.HasComponent<MoveHeading>(e)) { var h = em.GetComponentData<MoveHeading>(e); if (h.speed > 0) sb.Append($" heading=({h.lastHeading.x:0.00},{h.lastHeading.y:0.00})"); }
+        if (em.HasComponent<UnitFightState>(e)) { var f = em.GetComponentData<UnitFightState>(e).flags; if (f != 0) sb.Append(" state=" + f.ToString().Replace(", ", "|")); }
+        foreach (var (flag, has) in new[] { ("InFight", em.HasComponent<InFight>(e)), ("InCast", em.HasComponent<InCast>(e)), ("Dead", em.HasComponent<Dead>(e)),
+            ("HealCooldown", em.HasComponent<HealSkillData>(e)), ("RaiseCooldown", em.HasComponent<EnemyResurrectionSkillData>(e) || em.HasComponent<PlayerResurrectionSkillData>(e)) })
+            if (has) sb.Append(' ').Append(flag);
+        return sb.ToString();
+    }
+
+    /// One game frame of the world: time +1/60 s, session time, transforms, then every system group.
+    public void Update()
+    {
+        ElapsedTime += DeltaTime;
+        World.SetTime(new TimeData(ElapsedTime, DeltaTime));
+        var em = EntityManager;
+        var time = em.CreateEntityQuery(typeof(CurrentSessionTimeSingleton));
+        time.SetSingleton(new CurrentSessionTimeSingleton { elapsedTime = (float)ElapsedTime });
+        using (var entities = _transforms.ToEntityArray(Allocator.Temp))
+            foreach (var e in entities) SyncTransform(e);
+        World.Update();
+    }
+
+    void SyncTransform(Entity e)
+    {
+        var em = EntityManager;
+        em.SetComponentData(e, new LocalToWorld { Value = new float4x4(em.GetComponentData<Rotation>(e).Value, em.GetComponentData<Translation>(e).Value) });
+    }
+
+    public void Dispose()
+    {
+        if (World.IsCreated) World.Dispose();
+        FriendlyMap.Dispose();
+        EnemyMap.Dispose();
+        _friendlyQueue.Dispose();
+        _enemyQueue.Dispose();
+        _armorMatrix.Dispose();
+        _prefabs.Dispose();
+        _research.Dispose();
+    }
+}
+
+/// Host group for input and cursor systems; updates first.
+public class InputGroup : ComponentSystemGroup { }

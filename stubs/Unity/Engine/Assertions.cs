@@ -1,0 +1,4 @@
+// Stand-in for UnityEngine.Assertions: imported by the plug-in, nothing used.
+namespace UnityEngine.Assertions;
+
+internal static class Placeholder { }
