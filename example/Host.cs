@@ -29,6 +29,7 @@ public sealed class Host
         PluginObject = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(PluginObject);
         PluginObject.AddComponent<UngodlyPlugin>();
+        new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
     }
 
     /// The game's part: a new battle world from map rows; the old one goes away.
@@ -99,7 +100,13 @@ public sealed class Host
             case "click": Input.QueueClick(int.Parse(a[1])); break;
             case "frames": Frames(int.Parse(a[1])); break;
             case "show":
-                _out.WriteLine(a[1] == "screen" ? GuiRecorder.Print() : Game.Describe(a[1]));
+                _out.WriteLine(a[1] switch
+                {
+                    "screen" => GuiRecorder.Print(),
+                    "cursor" => $"cursor {Cursor.lockState} visible={Cursor.visible}",
+                    "zoom" => $"zoom {Systems.InputSystems.PlayerInputSystem.Zoom:0.##} pointer over UI={Systems.ObjectSelectionSystem.PointerOverUi}",
+                    _ => Game.Describe(a[1]),
+                });
                 break;
             default: _out.WriteLine("unknown command: " + a[0]); break;
         }

@@ -30,9 +30,6 @@ namespace UngodlyDNO
             Log = Logger;
             // The patches and the UI host read config entries, so Bind must run before them.
             UngodlyConfig.Bind(Config);
-            // Bind has written the file with every setting. From here on the menu saves through
-            // its own debounce (UngodlyGui.Tick, Close, quit) instead of on every slider step.
-            Config.SaveOnConfigSet = false;
             UngodlyPatches.Apply(new Harmony(GUID));
             UngodlyFrontEnd.Initialize();
             // Same call as the restart in UngodlyFrontEnd.Watchdogs; storing the handle keeps the

@@ -35,8 +35,6 @@ namespace Game;
 public sealed class GameWorld : IDisposable
 {
     public const float DeltaTime = 1f / 60f, WallHeight = 3f;
-    /// Filter of units that search the closest enemy (the game's default search mode).
-    public static readonly UnitSearchFilter DefaultSearchFilter = (UnitSearchFilter)4;
 
     public World World { get; }
     public EntityManager EntityManager => World.EntityManager;
@@ -59,7 +57,7 @@ public sealed class GameWorld : IDisposable
     {
         typeof(GameCursorSystem), typeof(PlayerInputSystem), typeof(UnitCollisionSystem), typeof(ObjectSelectionSystem),
         typeof(AttackSearchSystem), typeof(UnitControlRangeAttackSystem), typeof(DealMeleeDamageSystem), typeof(DealRangeAttackSystem),
-        typeof(ProjectileTrackSystem), typeof(UnitControlMoveSystem), typeof(NavigationRequestSystem), typeof(PathFindingSystem),
+        typeof(ProjectileTrackSystem), typeof(SkillCastSystem), typeof(UnitControlMoveSystem), typeof(NavigationRequestSystem), typeof(PathFindingSystem),
         typeof(MoveSystem), typeof(BuildingPlacementSystem),
     };
 
@@ -166,7 +164,7 @@ public sealed class GameWorld : IDisposable
         {
             em.AddComponent<Unit>(e);
             em.AddComponentData(e, new UnitBase { value = BlobAssetReference<UnitBaseData>.Create(unit) });
-            em.AddComponentData(e, new UnitSearchFilterState { currentFilter = DefaultSearchFilter });
+            em.AddComponentData(e, new UnitSearchFilterState { currentFilter = UnitSearchFilter.Units });
             em.AddComponentData(e, new AttackCooldown { value = unit.attackRate });
             if (!enemy) GameState.CommonState.populationValue++;
         }
@@ -208,20 +206,13 @@ public sealed class GameWorld : IDisposable
         }
     }
 
-    /// A dead unit whose body can be raised (a corpse the game has finished processing).
+    /// A melee unit's body that a resurrector can raise (dead, and processed by the game's death pass).
     public Entity SpawnCorpse(string name, bool enemy, float x, float z)
     {
-        var em = EntityManager;
-        var k = UnitKind.Get("melee");
-        var e = em.CreateEntity(typeof(Translation), typeof(Rotation), typeof(LocalToWorld), typeof(Unit), typeof(Health), typeof(DeadProcessed));
-        em.SetComponentData(e, new Translation { Value = new float3(x, 0f, z) });
-        em.SetComponentData(e, new Rotation { Value = quaternion.identity });
-        em.AddComponentData(e, new Dead((float)ElapsedTime, false));
-        em.AddComponentData(e, new UnitBase { value = BlobAssetReference<UnitBaseData>.Create(k.Unit) });
-        em.AddComponentData(e, new UnitSizeBase { value = BlobAssetReference<UnitSizeBaseData>.Create(k.Size) });
-        if (enemy) em.AddComponentData(e, new Enemy { value = BlobAssetReference<Enemy.EnemyData>.Create(default) });
-        SyncTransform(e);
-        _names[name] = e;
+        var e = SpawnUnit(name, enemy, "melee", x, z, hp: 0f);
+        if (!enemy) GameState.CommonState.populationValue--;
+        EntityManager.AddComponentData(e, new Dead((float)ElapsedTime, false));
+        EntityManager.AddComponent<DeadProcessed>(e);
         return e;
     }
 
@@ -265,7 +256,7 @@ public sealed class GameWorld : IDisposable
         float2 flat = aim.xz - muzzle.xz;
         float dist = math.max(math.length(flat), 0.01f), time = dist / speed;
         float gravity = 0f, vy = 0f;
-        UtilityMethods.CalculateGravityAndYVelocity(ref gravity, ref vy, muzzle.y, aim.y, math.max(muzzle.y, aim.y) + 0.1f * dist + 0.5f, time);
+        UtilityMethods.CalculateGravityAndYVelocity(ref gravity, ref vy, muzzle.y, aim.y, math.max(muzzle.y, aim.y) + 0.15f * dist + 0.25f, time);
         var projectile = em.CreateEntity(typeof(Translation), typeof(ProjectileFlyData));
         em.SetComponentData(projectile, new Translation { Value = muzzle });
         em.SetComponentData(projectile, new ProjectileFlyData

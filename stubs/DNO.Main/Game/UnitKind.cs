@@ -11,7 +11,7 @@ public sealed class UnitKind
     public enum Roles { None, Melee, Ranged, Caster }
 
     /// Horizontal speed of fired projectiles (AttackCooldown.fixedProjectileSpeed).
-    public const float ProjectileSpeed = 20f;
+    public const float ProjectileSpeed = 12f;
     /// Every name the plug-in uses for one skill, so whichever name a check uses finds it.
     public const UnitSkillType HealNames = UnitSkillType.Heal | UnitSkillType.Healer | UnitSkillType.HealMany,
         EnemyRaiseNames = UnitSkillType.EnemyResurrection | UnitSkillType.EnemyResurrect | UnitSkillType.StasisField,

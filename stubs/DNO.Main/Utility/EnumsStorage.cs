@@ -20,7 +20,7 @@ public static class EnumsStorage
         MeteorStorm = 1 << 21, CocoonCast = 1 << 22, ForceCastSelt = 1 << 23,
     }
 
-    public enum UnitSearchFilter { None = 0, Priority, Buildings, ForcePosition }
+    public enum UnitSearchFilter { None = 0, Priority, Buildings, ForcePosition, Units }
 
     [Flags]
     public enum UnitFightStates
