@@ -240,7 +240,7 @@ namespace UngodlyDNO
             }
 
             // Mirror of SearchCorpseForEnemyResurrect on the player side. Needs free
-            // population and skips corpses on invalid map cells.
+            // population and skips corpses on unreachable map cells.
             private bool SearchCorpseForPlayerResurrect(
                 ref CurrentInfo state,
                 out Entity foundTarget,
@@ -277,9 +277,9 @@ namespace UngodlyDNO
                         continue;
 
                     float2 position = _translationDataRO[entity].Value.xz;
-                    // Corpses on a cell with every Invalid bit set are skipped.
+                    // Corpses on cells flagged Unreachable are skipped, as in the game's search.
                     if (UtilityMethods.IsAllBitSet(
-                        _globalMap.GetFullMapCellValueByPos(position), GlobalMapCellFlags.Invalid))
+                        _globalMap.GetFullMapCellValueByPos(position), GlobalMapCellFlags.Unreachable))
                         continue;
                     float d2 = math.distancesq(position, state.Position.xz);
                     // The same nearest-within-range rule as the enemy resurrect search, with ties

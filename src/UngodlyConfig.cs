@@ -333,9 +333,19 @@ namespace UngodlyDNO
         private static bool _bypass;
 
         /// <summary>
-        /// Counts proxies still registered by their Unity Coroutine.
+        /// Counts registered proxies that Unity still ticks. One stopped by StopAllCoroutines or a
+        /// disabled object stays registered until its driver next steps, which a long wait delays.
         /// </summary>
-        public static int Running { get { return ByCoroutine.Count; } }
+        public static int Running
+        {
+            get
+            {
+                int count = 0;
+                foreach (Proxy proxy in ByCoroutine.Values)
+                    if (!proxy.Finished && Time.frameCount - proxy.LastTick <= 1) count++;
+                return count;
+            }
+        }
 
         private static bool IsGameType(Type type)
         {

@@ -293,7 +293,7 @@ namespace UngodlyDNO
                     Counts[0] = Total / 2;
                     Counts[1] = Total - Total / 2;
                 }
-                else if (weight <= 1f)
+                else if (f + e <= Total)
                 {
                     // Both queues together fit within Total, so each side may build its whole
                     // queue.
@@ -546,7 +546,7 @@ namespace UngodlyDNO
                 }
 
                 // Interlocked makes each add atomic on whichever worker thread runs the job.
-                if (done > 0) { System.Threading.Interlocked.Add(ref UngodlyStats.PathNew, done); }
+                if (done > invalid) { System.Threading.Interlocked.Add(ref UngodlyStats.PathNew, done - invalid); }
                 if (reused > 0) { System.Threading.Interlocked.Add(ref UngodlyStats.PathReused, reused); }
                 if (invalid > 0) { System.Threading.Interlocked.Add(ref UngodlyStats.PathInvalid, invalid); }
                 if (fieldsMade > 0) { System.Threading.Interlocked.Add(ref UngodlyStats.PathFields, fieldsMade); }

@@ -187,22 +187,22 @@ public sealed class GameWorld : IDisposable
     void AddSkills(Entity e, bool enemy, UnitKind k)
     {
         var em = EntityManager;
-        var names = k.Heals ? UnitKind.HealNames : enemy ? UnitKind.EnemyRaiseNames : UnitKind.PlayerRaiseNames;
-        em.AddComponentData(e, new SkillsData { autoCastSkills = names });
+        var skill = k.Heals ? UnitSkillType.Heal : enemy ? UnitSkillType.EnemyResurrection : UnitSkillType.AllyResurrection;
+        em.AddComponentData(e, new SkillsData { autoCastSkills = skill });
         if (k.Heals)
         {
             em.AddComponent<Healer>(e);
-            _skills.SetSkill(e, names, new HealerSkill { castRangeMax = k.CastRange, cooldown = k.Cooldown });
+            _skills.SetSkill(e, skill, new HealerSkill { castRangeMax = k.CastRange, cooldown = k.Cooldown });
         }
         else if (enemy)
         {
             em.AddComponent<EnemyResurrector>(e);
-            _skills.SetSkill(e, names, new EnemyResurrectionSkill { castRangeMax = k.CastRange, cooldown = k.Cooldown });
+            _skills.SetSkill(e, skill, new EnemyResurrectionSkill { castRangeMax = k.CastRange, cooldown = k.Cooldown });
         }
         else
         {
             em.AddComponent<PlayerResurrector>(e);
-            _skills.SetSkill(e, names, new PlayerResurrectionSkill { castRangeMax = k.CastRange, cooldown = k.Cooldown });
+            _skills.SetSkill(e, skill, new PlayerResurrectionSkill { castRangeMax = k.CastRange, cooldown = k.Cooldown });
         }
     }
 
@@ -231,6 +231,41 @@ public sealed class GameWorld : IDisposable
         });
     }
 
+    /// `show path`: the unit's path id, its side's cached routes and fields, each region of its route with the field keyed for it (goal cell,
+    /// or the region it leads to), and that field's forces in the unit's region, highest z first:
+    /// arrows, '.' no force, '@' the unit, '#' no region, '+' another region.
+    public string DescribePath(string name)
+    {
+        var em = EntityManager;
+        var e = _names[name];
+        var map = em.HasComponent<Enemy>(e) ? EnemyMap : FriendlyMap;
+        int id = em.GetComponentData<AgentStatus>(e).PathId, size = map.PlayableMapRealSize;
+        var sb = new StringBuilder($"{name} path {id} (side: {map.UniqueIdMap.Count()} routes, {map.RegionFields.Count} fields) route:");
+        if (map.UniqueRequestIdRegion.TryGetFirstValue(id, out int r, out var it))
+            do sb.Append(map.RequestKeyToFlowFieldKey.TryGetValue(new PathKey { regionId = r, uniqueRequestId = id }, out var k) && k.isGoal
+                ? $" {r}(goal cell {k.target % size},{k.target / size})" : $" {r}->{k.target}");
+            while (map.UniqueRequestIdRegion.TryGetNextValue(out r, ref it));
+        float2 p = em.GetComponentData<Translation>(e).Value.xz;
+        int here = map.GetRegionIdByPosition(p);
+        var at = new int2((int)math.floor(p.x / map.CellSize), (int)math.floor(p.y / map.CellSize)) + map.PlayableMapRealSizeHalf;
+        if (!map.Regions.TryGetValue(here, out var reg) || !map.RequestKeyToFlowFieldKey.TryGetValue(new PathKey { regionId = here, uniqueRequestId = id }, out var key)
+            || !map.RegionFields.TryGetField(key, out var field)) return sb.Append($"; no field at cell ({at.x},{at.y}) region {here}").ToString();
+        sb.Append($"; at cell ({at.x},{at.y}) region {here}, box ({reg.minBounds.x},{reg.minBounds.y})-({reg.maxBounds.x},{reg.maxBounds.y}):");
+        for (int y = reg.RegionHeight - 1; y >= 0; y--)
+        {
+            sb.Append("\n  ");
+            for (int x = 0; x < reg.RegionWidth; x++)
+            {
+                int2 c = reg.minBounds + new int2(x, y);
+                float2 f = field.GetForce(y * reg.RegionWidth + x);
+                int cr = map.PlayableRealMap[c.y * size + c.x];
+                sb.Append(c.x == at.x && c.y == at.y ? '@' : cr <= 0 ? '#' : cr != here ? '+' : f.Equals(float2.zero) ? '.'
+                    : "\u2192\u2197\u2191\u2196\u2190\u2199\u2193\u2198"[((int)MathF.Round(MathF.Atan2(f.y, f.x) / (MathF.PI / 4)) + 8) % 8]);
+            }
+        }
+        return sb.ToString();
+    }
+
     /// The unit walks with this velocity (units/s) until stopped; any path it followed is dropped.
     public void SetHeading(Entity e, float2 velocity)
     {
@@ -246,7 +281,7 @@ public sealed class GameWorld : IDisposable
         em.SetComponentData(e, heading);
     }
 
-    /// A projectile has just left the shooter's weapon on the arc aimed at the target's current position.
+    /// A projectile (named "SHOOTER.shot") has just left the shooter's weapon on the arc aimed at the target's current position.
     public Entity Shoot(Entity shooter, Entity target)
     {
         var em = EntityManager;
@@ -270,6 +305,7 @@ public sealed class GameWorld : IDisposable
         cooldown.fixedProjectileSpeed = speed;
         em.AddComponentData(shooter, cooldown);
         em.AddComponentData(shooter, new FightTarget(target));
+        _names[NameOf(shooter) + ".shot"] = projectile;
         return projectile;
     }
 
@@ -287,6 +323,7 @@ public sealed class GameWorld : IDisposable
         var sb = new StringBuilder(name);
         var p = em.GetComponentData<Translation>(e).Value;
         sb.Append($" pos=({p.x:0.00},{p.z:0.00})");
+        if (em.HasComponent<ProjectileFlyData>(e)) { var f = em.GetComponentData<ProjectileFlyData>(e); sb.Append($" y={p.y:0.00} velocity=({f.velocity.x:0.00},{f.velocity.y:0.00},{f.velocity.z:0.00}) gravity={f.gravity:0.00}"); }
         if (em.HasComponent<Health>(e)) sb.Append($" hp={em.GetComponentData<Health>(e).currentHealth:0.#}");
         if (em.HasComponent<FightTarget>(e)) sb.Append(" target=" + NameOf(em.GetComponentData<FightTarget>(e).Target));
         if (em.HasComponent<CastTarget>(e)) { var c = em.GetComponentData<CastTarget>(e); sb.Append($" cast={NameOf(c.target)}/{c.skillType}"); }

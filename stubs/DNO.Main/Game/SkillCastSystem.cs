@@ -45,14 +45,14 @@ public class SkillCastSystem : SystemBaseSimulation
             foreach (var e in casters)
             {
                 var cast = em.GetComponentData<CastTarget>(e);
-                if ((cast.skillType & UnitKind.HealNames) != 0) Heal(cast.target, HealAmount);
-                else if ((cast.skillType & UnitKind.EnemyRaiseNames) != 0)
+                if (cast.skillType == EnumsStorage.UnitSkillType.Heal) Heal(cast.target, HealAmount);
+                else if (cast.skillType == EnumsStorage.UnitSkillType.EnemyResurrection)
                 {
                     var s = new EnemyResurrectionSkill();
                     skills.GetSkillData(e, ref s);
                     Raise(e, s.castRangeMax + 1f, toEnemy: true);
                 }
-                else if ((cast.skillType & UnitKind.PlayerRaiseNames) != 0)
+                else if (cast.skillType == EnumsStorage.UnitSkillType.AllyResurrection)
                 {
                     var s = new PlayerResurrectionSkill();
                     skills.GetSkillData(e, ref s);

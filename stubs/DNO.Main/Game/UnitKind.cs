@@ -12,11 +12,6 @@ public sealed class UnitKind
 
     /// Horizontal speed of fired projectiles (AttackCooldown.fixedProjectileSpeed).
     public const float ProjectileSpeed = 12f;
-    /// Every name the plug-in uses for one skill, so whichever name a check uses finds it.
-    public const UnitSkillType HealNames = UnitSkillType.Heal | UnitSkillType.Healer | UnitSkillType.HealMany,
-        EnemyRaiseNames = UnitSkillType.EnemyResurrection | UnitSkillType.EnemyResurrect | UnitSkillType.StasisField,
-        PlayerRaiseNames = UnitSkillType.AllyResurrection | UnitSkillType.PlayerResurrect | UnitSkillType.PlayerResuscitate | UnitSkillType.BanditSmog;
-
     public Roles Role;
     public bool Citizen, Heals, Raises;
     public UnitBaseData Unit;

@@ -1,4 +1,4 @@
-// Stand-in for the game's simulation systems: vanilla path answers, movement, collision shoves, input and cursor; the rest are placeholders that keep the update order.
+// Stand-in for the game's simulation systems: vanilla path answers, movement, collision shoves, projectile flight, input and cursor; the rest are placeholders that keep the update order.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Components;
@@ -57,7 +57,7 @@ namespace Systems
                 if (from > 0 && to > 0 && map.GetAreaIdByRegion(from) == map.GetAreaIdByRegion(to))
                 {
                     var cache = em.GetComponentData<AgentCache>(r.agent);
-                    _nav.PathReady(++_lastUniqueRequestId[0], r.to, ref target, ref status, ref cache);
+                    _nav.PathReady(_lastUniqueRequestId[0]++, r.to, ref target, ref status, ref cache);
                     em.SetComponentData(r.agent, cache);
                 }
                 else _nav.PathInvalid(r.to, ref target, ref status);
@@ -72,8 +72,9 @@ namespace Systems
         }
     }
 
-    /// Walks agents with a found path straight to the path target at AgentBase speed; other units
-    /// keep walking by MoveHeading.lastHeading while MoveHeading.speed > 0.
+    /// Walks agents with a found path to the path target at AgentBase speed, along the force of the
+    /// flow field their path id keys in the region they stand in (straight where it gives none);
+    /// other units keep walking by MoveHeading.lastHeading while MoveHeading.speed > 0.
     [UpdateInGroup(typeof(PathFindingGroup))]
     [UpdateAfter(typeof(PathFindingSystem))]
     public class MoveSystem : SystemBaseSimulation
@@ -117,8 +118,9 @@ namespace Systems
                         }
                         else
                         {
+                            float2 force = FieldForce(em.HasComponent<Enemy>(e), status.PathId, pos.Value.xz);
                             heading.speed = speed;
-                            heading.lastHeading = to / dist * speed;
+                            heading.lastHeading = (force.Equals(float2.zero) ? to / dist : force) * speed;
                         }
                         em.SetComponentData(e, heading);
                     }
@@ -126,6 +128,17 @@ namespace Systems
                 if (heading.speed > 0f) pos.Value.xz += heading.lastHeading * dt;
                 em.SetComponentData(e, pos);
             }
+        }
+
+        float2 FieldForce(bool enemy, int pathId, float2 p)
+        {
+            var map = enemy ? SharedNativeContainersUtility.GetContainer<GlobalMap, GlobalMapEnemySingleton>(this)
+                : SharedNativeContainersUtility.GetContainer<GlobalMap, GlobalMapFriendlySingleton>(this);
+            int region = map.GetRegionIdByPosition(p);
+            if (!map.RequestKeyToFlowFieldKey.TryGetValue(new PathKey { regionId = region, uniqueRequestId = pathId }, out var key)
+                || !map.RegionFields.TryGetField(key, out var field) || !map.Regions.TryGetValue(region, out var r)) return float2.zero;
+            var c = new int2((int)math.floor(p.x / map.CellSize), (int)math.floor(p.y / map.CellSize)) + map.PlayableMapRealSizeHalf - r.minBounds;
+            return field.GetForce(c.y * r.RegionWidth + c.x);
         }
     }
 
@@ -219,9 +232,36 @@ namespace Systems.FightSystems
     [UpdateAfter(typeof(DealMeleeDamageSystem))]
     public class DealRangeAttackSystem : SystemBaseSimulation { }
 
+    /// Flies projectiles a step (position first, then gravity on the velocity); one that comes down to the ground is destroyed.
     [UpdateInGroup(typeof(FightGroup))]
     [UpdateAfter(typeof(DealRangeAttackSystem))]
-    public class ProjectileTrackSystem : SystemBaseSimulation { }
+    public class ProjectileTrackSystem : SystemBaseSimulation
+    {
+        EntityQuery _flying;
+
+        protected override void OnCreateSimulation() => _flying = GetEntityQuery(new EntityQueryDesc
+        {
+            All = new[] { ComponentType.ReadWrite<ProjectileFlyData>(), ComponentType.ReadWrite<Translation>() },
+            None = new[] { ComponentType.ReadOnly<DelayedDestroy>() }
+        });
+
+        protected override void OnUpdateSimulation()
+        {
+            var em = EntityManager;
+            float dt = Time.DeltaTime;
+            using var entities = _flying.ToEntityArray(Allocator.Temp);
+            foreach (var e in entities)
+            {
+                var fly = em.GetComponentData<ProjectileFlyData>(e);
+                var t = em.GetComponentData<Translation>(e);
+                t.Value += fly.velocity * dt;
+                fly.velocity.y += fly.gravity * dt;
+                em.SetComponentData(e, t);
+                em.SetComponentData(e, fly);
+                if (t.Value.y <= 0f) em.AddComponent<DelayedDestroy>(e);
+            }
+        }
+    }
 }
 
 namespace Systems.UnitDirectControl

@@ -5,19 +5,13 @@ namespace Utility;
 
 public static class EnumsStorage
 {
-    /// Each name is its own bit (src names a skill several ways). Ballistics tests raw values:
+    /// One name per skill, each its own bit. Ballistics tests raw values:
     /// 0x100000 = Meteor (falls from above, never re-aimed), 0x10000 = ImpactCast (aims at the base).
     [Flags]
     public enum UnitSkillType
     {
-        None = 0,
-        Heal = 1 << 0, Healer = 1 << 1, HealMany = 1 << 2,
-        Summon = 1 << 3, SummonSkill = 1 << 4, SummonAnimals = 1 << 5,
-        EnemyResurrection = 1 << 6, EnemyResurrect = 1 << 7, StasisField = 1 << 8,
-        AllyResurrection = 1 << 9, PlayerResurrect = 1 << 10, PlayerResuscitate = 1 << 11, BanditSmog = 1 << 12,
-        Resurrection = 1 << 13, Cocoon = 1 << 14, CocoonSkill = 1 << 15, ImpactCast = 1 << 16,
-        Berserk = 1 << 17, HorizonBreaker = 1 << 18, KamikazeSkill = 1 << 19, Meteor = 1 << 20,
-        MeteorStorm = 1 << 21, CocoonCast = 1 << 22, ForceCastSelt = 1 << 23,
+        None = 0, Heal = 1 << 0, Summon = 1 << 3, EnemyResurrection = 1 << 6, AllyResurrection = 1 << 9, Cocoon = 1 << 14,
+        ImpactCast = 1 << 16, Berserk = 1 << 17, HorizonBreaker = 1 << 18, KamikazeSkill = 1 << 19, Meteor = 1 << 20, ForceCastSelt = 1 << 23,
     }
 
     public enum UnitSearchFilter { None = 0, Priority, Buildings, ForcePosition, Units }

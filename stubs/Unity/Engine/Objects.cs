@@ -201,6 +201,12 @@ public class MonoBehaviour : Behaviour
     }
 }
 
+public static class Resources
+{
+    /// Every live behaviour of type T, inactive and hidden ones included.
+    public static T[] FindObjectsOfTypeAll<T>() where T : Object => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OfType<T>(MonoBehaviour.Live));
+}
+
 public static class Debug
 {
     /// Every line logged here, for tests (host side).
