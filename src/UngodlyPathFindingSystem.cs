@@ -880,11 +880,11 @@ namespace UngodlyDNO
 
                             bool horizontal = ((int)link.direction & 1) != 0;
                             // Seed cells carry a fixed unit push across the link: +y or +x when
-                            // the clamped origin sits on the region's max edge, otherwise -y or
-                            // -x.
+                            // the link's origin lies past the region's max edge (it was clamped),
+                            // otherwise -y or -x.
                             float2 supports = horizontal
-                                ? (origin.y == region.maxBounds.y ? new float2(0f, 1f) : new float2(0f, -1f))
-                                : (origin.x != region.maxBounds.x ? new float2(-1f, 0f) : new float2(1f, 0f));
+                                ? (link.origin.y > region.maxBounds.y ? new float2(0f, 1f) : new float2(0f, -1f))
+                                : (link.origin.x <= region.maxBounds.x ? new float2(-1f, 0f) : new float2(1f, 0f));
 
                             for (int j = 0; j < link.length; j++)
                             {

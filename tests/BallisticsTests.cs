@@ -49,8 +49,8 @@ public class BallisticsTests
         Assert.Equal(2, UngodlyStats.BalSolved);
         Assert.True(raised.gravity < low.gravity - 5f && raised.velocity.y > low.velocity.y + 3f);
         // Flight time 1 s from y 1 over a peak of 3.05 to mid-height 0.9: g = -16.80, vy = 8.30 - 0.14 (half step) - 0.28 (one step flown).
-        Assert.Equal(-16.80f, low.gravity, 1);
-        Assert.Equal(7.88f, low.velocity.y, 1);
+        Assert.Equal(-16.80f, low.gravity, 2);
+        Assert.Equal(7.88f, low.velocity.y, 2);
     }
 
     /// A shot that has left its spawn point, and a shot at a building, keep the arc they were fired on.

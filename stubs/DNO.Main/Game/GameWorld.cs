@@ -231,9 +231,9 @@ public sealed class GameWorld : IDisposable
         });
     }
 
-    /// `show path`: the unit's path id, its side's cached routes and fields, each region of its route with the field keyed for it (goal cell,
-    /// or the region it leads to), and that field's forces in the unit's region, highest z first:
-    /// arrows, '.' no force, '@' the unit, '#' no region, '+' another region.
+    /// `show path`: the unit's path id, its side's cached routes and fields, each region of its route with
+    /// the field keyed for it (goal cell, or the region it leads to), and that field's forces in the unit's
+    /// region, highest z first: arrows, '.' no force, '@' the unit, '#' no region, '+' another region.
     public string DescribePath(string name)
     {
         var em = EntityManager;

@@ -16,7 +16,7 @@ using static Components.Navigation;
 namespace Systems
 {
     /// Vanilla path answers: every queued request whose agent still waits for it gets a straight path
-    /// (same area) or an invalid answer.
+    /// (same area) or an invalid answer. _lastUniqueRequestId holds the next id to give.
     [UpdateInGroup(typeof(PathFindingGroup))]
     public class PathFindingSystem : SystemBaseSimulation
     {
@@ -149,6 +149,9 @@ namespace Systems
         static readonly List<(Entity e, float2 delta)> _shoves = new();
 
         public static void Shove(Entity e, float2 delta) => _shoves.Add((e, delta));
+
+        /// Shoves left from an earlier world do not carry over.
+        protected override void OnCreateSimulation() => _shoves.Clear();
 
         protected override void OnUpdateSimulation()
         {
