@@ -20,10 +20,6 @@ namespace UngodlyDNO
         /// </summary>
         public static volatile string LastError = "none";
 
-        // Only the first few errors reach the log, with their stack trace; the rest are counted.
-        private const int LoggedErrorLimit = 5;
-        private static int _logged;
-
         /// <summary>
         /// Runs inside catch blocks, also on job threads, so it must never throw and touches no
         /// main-thread-only Unity API.
@@ -34,14 +30,10 @@ namespace UngodlyDNO
             try
             {
                 LastError = e == null ? "unknown error" : e.GetType().Name + ": " + e.Message;
-                if (e != null && Interlocked.Increment(ref _logged) <= LoggedErrorLimit)
-                {
-                    UngodlyPlugin.Log?.LogError("[Stats] " + e);
-                }
             }
             catch
             {
-                // A broken exception or logger must not escape into the job.
+                // A broken exception must not escape into the job.
             }
         }
 
@@ -67,7 +59,6 @@ namespace UngodlyDNO
             Interlocked.Exchange(ref TpErrors, 0);
             Interlocked.Exchange(ref CrRedirected, 0);
             Interlocked.Exchange(ref CrErrors, 0);
-            Interlocked.Exchange(ref _logged, 0);
             LastError = "none";
         }
     }
