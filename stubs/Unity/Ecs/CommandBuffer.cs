@@ -39,13 +39,6 @@ public struct EntityCommandBuffer : IDisposable
     public void AddComponent<T>(Entity e, T component) where T : struct, IComponentData => Add((em, m) => em.AddComponentData(Map(e, m), MapValue(component, m)));
     public void SetComponent<T>(Entity e, T component) where T : struct, IComponentData => Add((em, m) => em.SetComponentData(Map(e, m), MapValue(component, m)));
     public void RemoveComponent<T>(Entity e) => Add((em, m) => em.RemoveComponent<T>(Map(e, m)));
-    public DynamicBuffer<T> AddBuffer<T>(Entity e) where T : struct, IBufferElementData
-    {
-        var b = new DynamicBuffer<T>(new Buf<T>());
-        Add((em, m) => { var d = em.AddBuffer<T>(Map(e, m)); foreach (var x in b) d.Add(x); });
-        return b;
-    }
-    public void AppendToBuffer<T>(Entity e, T element) where T : struct, IBufferElementData => Add((em, m) => em.GetBuffer<T>(Map(e, m)).Add(element));
     /// Runs the commands in recording order, then empties the buffer.
     public void Playback(EntityManager entityManager)
     {
@@ -66,6 +59,5 @@ public struct EntityCommandBuffer : IDisposable
         public void AddComponent<T>(int sortKey, Entity e, T component) where T : struct, IComponentData => _b.AddComponent(e, component);
         public void SetComponent<T>(int sortKey, Entity e, T component) where T : struct, IComponentData => _b.SetComponent(e, component);
         public void RemoveComponent<T>(int sortKey, Entity e) => _b.RemoveComponent<T>(e);
-        public void AppendToBuffer<T>(int sortKey, Entity e, T element) where T : struct, IBufferElementData => _b.AppendToBuffer(e, element);
     }
 }

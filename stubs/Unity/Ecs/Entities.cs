@@ -36,7 +36,7 @@ public struct ComponentType
     public override string ToString() => (Excl ? "Exclude " : "") + T.Name;
 }
 
-[Flags] public enum EntityQueryOptions { Default = 0, IncludePrefab = 1 }
+public enum EntityQueryOptions { Default = 0 }
 
 public class EntityQueryDesc
 {
@@ -181,7 +181,6 @@ public sealed class EntityManager
     public T GetComponentData<T>(Entity e) where T : struct, IComponentData => Col<T>(e, typeof(T), out int row).A[row];
     public void SetComponentData<T>(Entity e, T value) where T : struct, IComponentData => Col<T>(e, typeof(T), out int row).A[row] = value;
     public DynamicBuffer<T> GetBuffer<T>(Entity e) where T : struct, IBufferElementData => Col<DynamicBuffer<T>>(e, typeof(T), out int row).A[row];
-    public DynamicBuffer<T> AddBuffer<T>(Entity e) where T : struct, IBufferElementData { AddComponent<T>(e); var b = GetBuffer<T>(e); b.Clear(); return b; }
     public EntityQuery CreateEntityQuery(params ComponentType[] types) =>
         new(this, new[] { new EntityQueryDesc { All = types.Where(t => !t.Excl).ToArray(), None = types.Where(t => t.Excl).ToArray() } });
     public EntityQuery CreateEntityQuery(params EntityQueryDesc[] descs) => new(this, descs);
@@ -198,7 +197,7 @@ public class EntityQuery
     readonly EntityManager _em; readonly EntityQueryDesc[] _d;
     internal EntityQuery(EntityManager em, EntityQueryDesc[] d) { _em = em; _d = d; }
     bool Matches(Chunk c) => _d.Any(d =>
-        ((d.Options & EntityQueryOptions.IncludePrefab) != 0 || !c.Cols.ContainsKey(typeof(Prefab)))
+        !c.Cols.ContainsKey(typeof(Prefab))
         && d.All.All(t => c.Cols.ContainsKey(t.T)) && (d.Any.Length == 0 || d.Any.Any(t => c.Cols.ContainsKey(t.T)))
         && !d.None.Any(t => c.Cols.ContainsKey(t.T)));
     internal List<Chunk> MatchingChunks() => _em.Chunks.Where(c => c.Count > 0 && Matches(c)).ToList();
@@ -207,7 +206,6 @@ public class EntityQuery
     public bool IsEmpty => CalculateEntityCount() == 0;
     public bool IsEmptyIgnoreFilter => IsEmpty;
     public void SetOrderVersionFilter() { }
-    public void ResetFilter() { }
     public NativeArray<Entity> ToEntityArray(Allocator allocator)
     {
         var a = MatchingChunks().SelectMany(c => c.Ents.Take(c.Count)).ToArray();
@@ -249,12 +247,6 @@ public struct ComponentDataFromEntity<T> where T : struct, IComponentData
     internal EntityManager Em;
     public T this[Entity entity] { get => Em.GetComponentData<T>(entity); set => Em.SetComponentData(entity, value); }
     public bool HasComponent(Entity entity) => Em.HasComponent<T>(entity);
-    public bool TryGetComponent(Entity entity, out T component)
-    {
-        bool has = HasComponent(entity);
-        component = has ? this[entity] : default;
-        return has;
-    }
 }
 
 public struct BufferFromEntity<T> where T : struct, IBufferElementData
