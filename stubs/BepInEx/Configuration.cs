@@ -233,8 +233,6 @@ public struct KeyboardShortcut : IEquatable<KeyboardShortcut>
     public bool Equals(KeyboardShortcut other) => MainKey == other.MainKey && Modifiers.SequenceEqual(other.Modifiers);
     public override bool Equals(object obj) => obj is KeyboardShortcut k && Equals(k);
     public override int GetHashCode() => Modifiers.Aggregate((int)MainKey, (h, k) => h * 397 ^ (int)k);
-    public static bool operator ==(KeyboardShortcut a, KeyboardShortcut b) => a.Equals(b);
-    public static bool operator !=(KeyboardShortcut a, KeyboardShortcut b) => !a.Equals(b);
 }
 
 /// Text form of setting values: invariant culture, lower-case bools, enum names, shortcuts as ToString.

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace MEC;
 
-public enum Segment { Invalid = -1, Update, FixedUpdate, LateUpdate, SlowUpdate, RealtimeUpdate, EditorUpdate, EditorSlowUpdate, EndOfFrame, ManualTimeframe }
+public enum Segment { Update, FixedUpdate, RealtimeUpdate, EndOfFrame }
 
 public readonly struct CoroutineHandle : IEquatable<CoroutineHandle>
 {
@@ -15,8 +15,6 @@ public readonly struct CoroutineHandle : IEquatable<CoroutineHandle>
     public bool Equals(CoroutineHandle other) => id == other.id;
     public override bool Equals(object obj) => obj is CoroutineHandle h && h.id == id;
     public override int GetHashCode() => id;
-    public static bool operator ==(CoroutineHandle a, CoroutineHandle b) => a.id == b.id;
-    public static bool operator !=(CoroutineHandle a, CoroutineHandle b) => a.id != b.id;
     public override string ToString() => "CoroutineHandle(" + id + ")";
 }
 
@@ -43,7 +41,6 @@ public class Timing
 
     static float Clock(Segment s) => s == Segment.RealtimeUpdate ? Time.realtimeSinceStartup : Time.time;
 
-    public static CoroutineHandle RunCoroutine(IEnumerator<float> coroutine) => RunCoroutine(coroutine, Segment.Update, null);
     public static CoroutineHandle RunCoroutine(IEnumerator<float> coroutine, Segment segment) => RunCoroutine(coroutine, segment, null);
 
     /// Steps the routine to its first yield at once; later steps come from RunSegment(segment).
@@ -137,13 +134,6 @@ public class Timing
     {
         int n = 0;
         foreach (var r in all.ToArray()) if (r.tag == tag) n += Kill(r);
-        return n;
-    }
-
-    public static int KillCoroutines()
-    {
-        int n = 0;
-        foreach (var r in all.ToArray()) n += Kill(r);
         return n;
     }
 }

@@ -43,6 +43,4 @@ public struct TowerUnitModify { public float range; }
 
 public struct PickableSpawnData
 {
-    public int prefab;
-    public int count;
 }

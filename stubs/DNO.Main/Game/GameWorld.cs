@@ -40,7 +40,6 @@ public sealed class GameWorld : IDisposable
     public EntityManager EntityManager => World.EntityManager;
     public GlobalMap FriendlyMap { get; }
     public GlobalMap EnemyMap { get; }
-    public IReadOnlyDictionary<string, Entity> Names => _names;
     public double ElapsedTime { get; private set; }
 
     readonly Dictionary<string, Entity> _names = new();

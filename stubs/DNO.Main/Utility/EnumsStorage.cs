@@ -11,7 +11,7 @@ public static class EnumsStorage
     public enum UnitSkillType
     {
         None = 0, Heal = 1 << 0, Summon = 1 << 3, EnemyResurrection = 1 << 6, AllyResurrection = 1 << 9, Cocoon = 1 << 14,
-        ImpactCast = 1 << 16, Berserk = 1 << 17, HorizonBreaker = 1 << 18, KamikazeSkill = 1 << 19, Meteor = 1 << 20, ForceCastSelt = 1 << 23,
+        ImpactCast = 1 << 16, KamikazeSkill = 1 << 19, Meteor = 1 << 20, ForceCastSelt = 1 << 23,
     }
 
     public enum UnitSearchFilter { None = 0, Priority, Buildings, ForcePosition, Units }

@@ -6,8 +6,8 @@ using System.Linq;
 
 namespace Unity.Collections;
 
-public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
-public enum NativeArrayOptions { UninitializedMemory, ClearMemory }
+public enum Allocator { Temp, TempJob, Persistent }
+public enum NativeArrayOptions { ClearMemory }
 [AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter)] public sealed class ReadOnlyAttribute : Attribute { }
 [AttributeUsage(AttributeTargets.Field)] public sealed class NativeDisableParallelForRestrictionAttribute : Attribute { }
 
@@ -18,7 +18,6 @@ public struct NativeArray<T> : IEnumerable<T>, IDisposable where T : struct
     internal NativeArray(T[] a, int offset, int length) { _a = a; _o = offset; _n = length; }
     public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory) : this(new T[length], 0, length) { }
     public NativeArray(T[] source, Allocator allocator) : this((T[])source.Clone(), 0, source.Length) { }
-    public NativeArray(NativeArray<T> source, Allocator allocator) : this(source.ToArray(), 0, source._n) { }
     public T this[int index]
     {
         get => (uint)index < (uint)_n ? _a[_o + index] : throw new IndexOutOfRangeException($"{index} of {_n}");
@@ -27,10 +26,6 @@ public struct NativeArray<T> : IEnumerable<T>, IDisposable where T : struct
     public int Length => _n;
     public bool IsCreated => _a != null;
     public void Dispose() { _a = null; _n = 0; }
-    public Unity.Jobs.JobHandle Dispose(Unity.Jobs.JobHandle dep) { Dispose(); return dep; }
-    public T[] ToArray() { var r = new T[_n]; if (_n > 0) Array.Copy(_a, _o, r, 0, _n); return r; }
-    public void CopyFrom(T[] src) => Array.Copy(src, 0, _a, _o, _n);
-    public NativeArray<T> GetSubArray(int start, int length) => new(_a, _o + start, length);
     public IEnumerator<T> GetEnumerator() { for (int i = 0; i < _n; i++) yield return _a[_o + i]; }
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -39,7 +34,6 @@ public struct NativeKeyValueArrays<TKey, TValue> : IDisposable where TKey : stru
 {
     public NativeArray<TKey> Keys;
     public NativeArray<TValue> Values;
-    public int Length => Keys.Length;
     public void Dispose() { Keys.Dispose(); Values.Dispose(); }
 }
 
@@ -50,25 +44,20 @@ internal sealed class Buf<T> where T : struct
     internal void Reserve(int c) { if (c > A.Length) Array.Resize(ref A, Math.Max(c, A.Length * 2)); }
     internal int Add(T v) { Reserve(N + 1); A[N] = v; return N++; }
     internal ref T At(int i) { if ((uint)i >= (uint)N) throw new IndexOutOfRangeException($"{i} of {N}"); return ref A[i]; }
-    internal void RemoveAt(int i) { At(i); Array.Copy(A, i + 1, A, i, N - i - 1); A[--N] = default; }
 }
 
 public struct NativeList<T> : IEnumerable<T>, IDisposable where T : unmanaged
 {
     Buf<T> _b;
-    public NativeList(Allocator allocator) : this(8, allocator) { }
     public NativeList(int initialCapacity, Allocator allocator) { _b = new(); _b.Reserve(initialCapacity); }
     public T this[int index] { get => _b.At(index); set => _b.At(index) = value; }
     public bool IsCreated => _b != null && !_b.Dead;
     public int Capacity { get => _b.A.Length; set => _b.Reserve(value); }
     public int Length { get => _b.N; set { _b.Reserve(value); if (value < _b.N) Array.Clear(_b.A, value, _b.N - value); _b.N = value; } }
     public void Add(in T value) => _b.Add(value);
-    public void AddNoResize(T value) => _b.Add(value);
-    public void RemoveAtSwapBack(int index) { _b.At(index) = _b.A[_b.N - 1]; _b.A[--_b.N] = default; }
     public void Clear() { Array.Clear(_b.A, 0, _b.N); _b.N = 0; }
     public void Dispose() { if (_b != null) { _b.Dead = true; _b.N = 0; } }
     public NativeArray<T> AsArray() => new(_b.A, 0, _b.N);
-    public NativeArray<T> ToArray(Allocator allocator) => new(AsArray(), allocator);
     public ParallelWriter AsParallelWriter() => new() { _b = _b };
     public IEnumerator<T> GetEnumerator() => AsArray().GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -82,15 +71,10 @@ public struct NativeQueue<T> : IDisposable where T : unmanaged
     public NativeQueue(Allocator allocator) { _q = new(); }
     public int Count => _q.Count;
     public bool IsCreated => _q != null && !_q.Dead;
-    public bool IsEmpty() => _q.Count == 0;
     public void Enqueue(T value) => _q.Enqueue(value);
     public T Dequeue() => _q.Dequeue();
     public bool TryDequeue(out T item) => _q.TryDequeue(out item);
-    public void Clear() => _q.Clear();
     public void Dispose() { if (_q != null) { _q.Dead = true; _q.Clear(); } }
-    public NativeArray<T> ToArray(Allocator allocator) => new(_q.ToArray(), 0, _q.Count);
-    public ParallelWriter AsParallelWriter() => new() { _q = _q };
-    public struct ParallelWriter { internal Box _q; public void Enqueue(T value) { lock (_q) _q.Enqueue(value); } }
 }
 
 public struct NativeParallelHashMap<TKey, TValue> : IDisposable where TKey : struct, IEquatable<TKey> where TValue : struct
@@ -104,12 +88,10 @@ public struct NativeParallelHashMap<TKey, TValue> : IDisposable where TKey : str
         set => _d[key] = value;
     }
     public bool IsCreated => _d != null && !_d.Dead;
-    public bool IsEmpty => _d.Count == 0;
     public int Count() => _d.Count;
     public int Capacity { get => Math.Max(_d.Cap, _d.Count); set => _d.Cap = Math.Max(value, _d.Count); }
     public bool TryAdd(TKey key, TValue item) => _d.TryAdd(key, item);
     public bool TryGetValue(TKey key, out TValue item) => _d.TryGetValue(key, out item);
-    public bool ContainsKey(TKey key) => _d.ContainsKey(key);
     public bool Remove(TKey key) => _d.Remove(key);
     public void Clear() => _d.Clear();
     public void Dispose() { if (_d != null) { _d.Dead = true; _d.Clear(); } }
@@ -130,7 +112,6 @@ public struct NativeParallelMultiHashMap<TKey, TValue> : IDisposable where TKey 
     Box _d;
     public NativeParallelMultiHashMap(int capacity, Allocator allocator) { _d = new() { Cap = capacity }; }
     public bool IsCreated => _d != null && !_d.Dead;
-    public int Count() => _d.N;
     public int Capacity { get => Math.Max(_d.Cap, _d.N); set => _d.Cap = Math.Max(value, _d.N); }
     public void Add(TKey key, TValue item) => AddTo(_d, key, item);
     static void AddTo(Box d, TKey key, TValue item)
@@ -139,7 +120,6 @@ public struct NativeParallelMultiHashMap<TKey, TValue> : IDisposable where TKey 
         s.Add((item, true)); s.Live++; d.N++;
     }
     public bool ContainsKey(TKey key) => _d.ContainsKey(key);
-    public int CountValuesForKey(TKey key) => _d.TryGetValue(key, out var s) ? s.Live : 0;
     public int Remove(TKey key) { if (!_d.Remove(key, out var s)) return 0; _d.N -= s.Live; return s.Live; }
     public void Remove(NativeParallelMultiHashMapIterator<TKey> it)
     {
@@ -171,15 +151,11 @@ public struct NativeParallelHashSet<T> : IDisposable where T : unmanaged, IEquat
     Box _s;
     public NativeParallelHashSet(int capacity, Allocator allocator) { _s = new() { Cap = capacity }; }
     public bool IsCreated => _s != null && !_s.Dead;
-    public bool IsEmpty => _s.Count == 0;
-    public int Count() => _s.Count;
     public int Capacity { get => Math.Max(_s.Cap, _s.Count); set => _s.Cap = Math.Max(value, _s.Count); }
     public bool Add(T item) => _s.Add(item);
     public bool Contains(T item) => _s.Contains(item);
-    public bool Remove(T item) => _s.Remove(item);
     public void Clear() => _s.Clear();
     public void Dispose() { if (_s != null) { _s.Dead = true; _s.Clear(); } }
-    public NativeArray<T> ToNativeArray(Allocator allocator) => new(_s.ToArray(), 0, _s.Count);
     public ParallelWriter AsParallelWriter() => new() { _s = _s };
     public struct ParallelWriter { internal Box _s; public bool Add(T item) { lock (_s) return _s.Add(item); } }
 }

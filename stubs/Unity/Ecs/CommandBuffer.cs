@@ -18,7 +18,6 @@ public struct EntityCommandBuffer : IDisposable
     }
     Data _d;
     public EntityCommandBuffer(Allocator allocator) { _d = new(); }
-    public bool IsCreated => _d != null && !_d.Dead;
     public void Dispose() { if (_d != null) { _d.Dead = true; _d.Cmds.Clear(); } }
 
     void Add(Action<EntityManager, Dictionary<int, Entity>> cmd) { lock (_d) _d.Cmds.Add(cmd); }
@@ -34,7 +33,6 @@ public struct EntityCommandBuffer : IDisposable
 
     public Entity CreateEntity() { var p = Placeholder(); Add((em, m) => m[p.Index] = em.CreateEntity()); return p; }
     public Entity Instantiate(Entity prefab) { var p = Placeholder(); Add((em, m) => m[p.Index] = em.Instantiate(Map(prefab, m))); return p; }
-    public void DestroyEntity(Entity e) => Add((em, m) => em.DestroyEntity(Map(e, m)));
     public void AddComponent<T>(Entity e) where T : struct => Add((em, m) => em.AddComponent<T>(Map(e, m)));
     public void AddComponent<T>(Entity e, T component) where T : struct, IComponentData => Add((em, m) => em.AddComponentData(Map(e, m), MapValue(component, m)));
     public void SetComponent<T>(Entity e, T component) where T : struct, IComponentData => Add((em, m) => em.SetComponentData(Map(e, m), MapValue(component, m)));
@@ -54,7 +52,6 @@ public struct EntityCommandBuffer : IDisposable
         internal EntityCommandBuffer _b;
         public Entity CreateEntity(int sortKey) => _b.CreateEntity();
         public Entity Instantiate(int sortKey, Entity prefab) => _b.Instantiate(prefab);
-        public void DestroyEntity(int sortKey, Entity e) => _b.DestroyEntity(e);
         public void AddComponent<T>(int sortKey, Entity e) where T : struct, IComponentData => _b.AddComponent<T>(e);
         public void AddComponent<T>(int sortKey, Entity e, T component) where T : struct, IComponentData => _b.AddComponent(e, component);
         public void SetComponent<T>(int sortKey, Entity e, T component) where T : struct, IComponentData => _b.SetComponent(e, component);

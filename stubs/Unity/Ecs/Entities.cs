@@ -30,9 +30,7 @@ public struct ComponentType
     internal Type T; internal bool Excl;
     public static ComponentType ReadOnly<T>() => new() { T = typeof(T) };
     public static ComponentType ReadWrite<T>() => new() { T = typeof(T) };
-    public static ComponentType Exclude<T>() => new() { T = typeof(T), Excl = true };
     public static implicit operator ComponentType(Type type) => new() { T = type };
-    public Type GetManagedType() => T;
     public override string ToString() => (Excl ? "Exclude " : "") + T.Name;
 }
 
@@ -167,13 +165,6 @@ public sealed class EntityManager
             if (c.Cols.TryGetValue(t, out var dst)) col.CopyTo(src.Row, dst, row, true);
         return e;
     }
-    /// Destroying a missing entity is ignored, so two queued destroys of one entity do not fail.
-    public void DestroyEntity(Entity e)
-    {
-        if (!Exists(e)) return;
-        Unplace(_recs[e.Index]);
-        _free.Push(e.Index);
-    }
     public bool HasComponent<T>(Entity e) => Exists(e) && _recs[e.Index].C.Cols.ContainsKey(typeof(T));
     public void AddComponent<T>(Entity e) where T : struct { if (!HasComponent<T>(e)) MoveTo(e, R(e).C.Cols.Keys.Append(typeof(T))); }
     public void AddComponentData<T>(Entity e, T value) where T : struct, IComponentData { AddComponent<T>(e); SetComponentData(e, value); }
@@ -184,11 +175,6 @@ public sealed class EntityManager
     public EntityQuery CreateEntityQuery(params ComponentType[] types) =>
         new(this, new[] { new EntityQueryDesc { All = types.Where(t => !t.Excl).ToArray(), None = types.Where(t => t.Excl).ToArray() } });
     public EntityQuery CreateEntityQuery(params EntityQueryDesc[] descs) => new(this, descs);
-    public NativeArray<Entity> GetAllEntities(Allocator allocator = Allocator.Temp)
-    {
-        var l = Chunks.SelectMany(c => c.Ents.Take(c.Count)).ToArray();
-        return new(l, 0, l.Length);
-    }
 }
 
 /// Matches a chunk if any desc matches: every All, at least one Any (when given), no None, no Prefab unless asked.
@@ -226,9 +212,9 @@ public class EntityQuery
     public void Dispose() { }
 }
 
-public struct EntityTypeHandle { public void Update(SystemBase system) { } }
+public struct EntityTypeHandle { }
 public struct ComponentTypeHandle<T> where T : struct, IComponentData { public void Update(SystemBase system) { } }
-public struct BufferTypeHandle<T> where T : struct, IBufferElementData { public void Update(SystemBase system) { } }
+public struct BufferTypeHandle<T> where T : struct, IBufferElementData { }
 
 public struct ArchetypeChunk
 {
@@ -260,12 +246,7 @@ public struct DynamicBuffer<T> : IEnumerable<T> where T : struct
 {
     internal Buf<T> B;
     internal DynamicBuffer(Buf<T> b) { B = b; }
-    public bool IsCreated => B != null;
-    public int Length => B.N;
     public T this[int index] { get => B.At(index); set => B.At(index) = value; }
-    public int Add(T elem) => B.Add(elem);
-    public void RemoveAt(int index) => B.RemoveAt(index);
-    public void Clear() { Array.Clear(B.A, 0, B.N); B.N = 0; }
     public NativeArray<T> AsNativeArray() => new(B.A, 0, B.N);
     public IEnumerator<T> GetEnumerator() => AsNativeArray().GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -283,7 +264,6 @@ public struct BlobAssetReference<T> where T : struct
 public struct BlobArray<T> where T : struct
 {
     T[] _a;
-    public static BlobArray<T> Create(params T[] items) => new() { _a = items };
     public int Length => _a?.Length ?? 0;
     public ref T this[int index] => ref _a[index];
 }

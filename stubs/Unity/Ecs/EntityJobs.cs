@@ -5,7 +5,7 @@ using Unity.Jobs;
 namespace Unity.Entities;
 
 public interface IJobEntityBatch { void Execute(ArchetypeChunk batchInChunk, int batchIndex); }
-public enum ScheduleGranularity { Chunk, Entity }
+public enum ScheduleGranularity { Chunk }
 
 public static class JobEntityBatchExtensions
 {

@@ -7,11 +7,9 @@ namespace Unity.Jobs;
 
 public struct JobHandle
 {
-    public bool IsCompleted => true;
     public void Complete() { }
     public static JobHandle CombineDependencies(JobHandle a, JobHandle b) => default;
     public static JobHandle CombineDependencies(JobHandle a, JobHandle b, JobHandle c) => default;
-    public static void ScheduleBatchedJobs() { }
 }
 
 public interface IJob { void Execute(); }

@@ -28,7 +28,6 @@ public class World : IDisposable
     public IReadOnlyList<ComponentSystemBase> Systems => _systems;
     public ref readonly TimeData Time => ref _time;
     public void SetTime(TimeData time) => _time = time;
-    public T GetOrCreateSystem<T>() where T : ComponentSystemBase => (T)GetOrCreateSystem(typeof(T));
     public ComponentSystemBase GetOrCreateSystem(Type type)
     {
         var s = GetExistingSystem(type);
@@ -41,12 +40,6 @@ public class World : IDisposable
     }
     public T GetExistingSystem<T>() where T : ComponentSystemBase => (T)GetExistingSystem(typeof(T));
     public ComponentSystemBase GetExistingSystem(Type type) => _systems.Find(s => s.GetType() == type) ?? _systems.Find(type.IsInstanceOfType);
-    public void DestroySystem(ComponentSystemBase system)
-    {
-        if (!_systems.Remove(system)) return;
-        foreach (var g in _systems.OfType<ComponentSystemGroup>()) g.RemoveSystemFromUpdateList(system);
-        system.Destroy();
-    }
     /// Updates, in creation order, every group that no group has in its update list.
     public void Update()
     {
@@ -94,11 +87,9 @@ public abstract class ComponentSystemBase
 
     EntityQuery Single<T>() => _single.TryGetValue(typeof(T), out var q) ? q : _single[typeof(T)] = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>());
     public T GetSingleton<T>() where T : struct, IComponentData => Single<T>().GetSingleton<T>();
-    public void SetSingleton<T>(T value) where T : struct, IComponentData => Single<T>().SetSingleton(value);
     public Entity GetSingletonEntity<T>() => Single<T>().GetSingletonEntity();
     public bool HasSingleton<T>() where T : struct, IComponentData => !Single<T>().IsEmpty;
     public void RequireSingletonForUpdate<T>() => _required.Add(Single<T>());
-    public void RequireForUpdate(EntityQuery query) => _required.Add(query);
     protected EntityQuery GetEntityQuery(params ComponentType[] componentTypes) => EntityManager.CreateEntityQuery(componentTypes);
     protected EntityQuery GetEntityQuery(params EntityQueryDesc[] queryDesc) => EntityManager.CreateEntityQuery(queryDesc);
     public ComponentTypeHandle<T> GetComponentTypeHandle<T>(bool isReadOnly = false) where T : struct, IComponentData => default;
@@ -119,7 +110,6 @@ public class ComponentSystemGroup : SystemBase
     bool _dirty;
     public IReadOnlyList<ComponentSystemBase> Systems => _list;
     public void AddSystemToUpdateList(ComponentSystemBase system) { if (system != null && !_list.Contains(system)) { _list.Add(system); _dirty = true; } }
-    public void RemoveSystemFromUpdateList(ComponentSystemBase system) => _list.Remove(system);
 
     /// Stable topological sort by members' UpdateBefore/UpdateAfter naming other members; on a cycle the rest keep list order.
     public void SortSystems()

@@ -10,8 +10,5 @@ public struct Parent : IComponentData { public Entity Value; }
 public struct LocalToWorld : IComponentData
 {
     public float4x4 Value;
-    public float3 Position => Value.c3.xyz;
     public float3 Forward => math.normalize(Value.c2.xyz);
-    public float3 Right => math.normalize(Value.c0.xyz);
-    public float3 Up => math.normalize(Value.c1.xyz);
 }

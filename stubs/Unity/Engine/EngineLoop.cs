@@ -19,7 +19,7 @@ public static class Screen
     public static int height => 1080;
 }
 
-public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+public enum CursorLockMode { None = 0, Confined = 2 }
 
 public static class Cursor
 {

@@ -4,8 +4,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine;
 
-public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+public enum FontStyle { Normal, Bold, Italic }
+public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter, MiddleRight }
 public enum TextureFormat { RGBA32 = 4 }
 
 public class Texture : Object
@@ -20,14 +20,12 @@ public class Texture2D : Texture
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
     { this.width = width; this.height = height; pixels = new Color[width * height]; }
     public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
-    public Color GetPixel(int x, int y) => pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
     public void Apply() { }
 }
 
 public class GUIContent
 {
     public string text;
-    public GUIContent() { }
     public GUIContent(string text) { this.text = text; }
     public static GUIContent none => new("");
 }
@@ -68,7 +66,6 @@ public class GUISkin
 {
     public GUIStyle button { get; } = new() { alignment = TextAnchor.MiddleCenter };
     public GUIStyle label { get; } = new() { wordWrap = true, padding = new(2, 2, 2, 2) };
-    public GUIStyle window { get; } = new();
     public GUIStyle horizontalSlider { get; } = new();
     public GUIStyle horizontalSliderThumb { get; } = new();
 }
@@ -102,7 +99,6 @@ internal static class GuiState
         if (Event.current == null) throw new ArgumentException("You can only call GUI functions from inside OnGUI.");
     }
 
-    internal static Vector2 ToLocal(Vector2 screen) => matrix.InversePoint2D(screen) - origin;
     internal static Rect Abs(Rect r) => new(r.x + origin.x, r.y + origin.y, r.width, r.height);
 
     internal static void PushFrame(Rect abs, Vector2 newOrigin)
@@ -326,7 +322,6 @@ public class GUILayout
     public static void BeginHorizontal(params GUILayoutOption[] options) => BeginHorizontal(null, options);
     public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { GuiState.Check(); GuiState.BeginGroup(true, style, options); }
     public static void EndHorizontal() => GuiState.EndGroup();
-    public static void BeginVertical(params GUILayoutOption[] options) => BeginVertical(null, options);
     public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { GuiState.Check(); GuiState.BeginGroup(false, style, options); }
     public static void EndVertical() => GuiState.EndGroup();
     public static void BeginArea(Rect screenRect) { GuiState.Check(); GuiState.BeginArea(screenRect); }

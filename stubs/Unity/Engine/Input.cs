@@ -21,7 +21,7 @@ public enum KeyCode
     Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
 }
 
-public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Ignore = 11, Used = 12 }
+public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
 
 public sealed class Event
 {
@@ -32,13 +32,10 @@ public sealed class Event
     public bool control { get; set; }
     public bool alt { get; set; }
     public bool command { get; set; }
-    public int button { get; set; }
     public Vector2 delta { get; set; }
     /// Screen position, top-left origin; mousePosition gives it in the current GUI space (matrix, window, area, scroll).
     internal Vector2 screen;
-    public Vector2 mousePosition => GuiState.ToLocal(screen);
     public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-    public bool isMouse => type is EventType.MouseDown or EventType.MouseUp or EventType.MouseMove or EventType.MouseDrag;
     public void Use() => type = EventType.Used;
 }
 
@@ -67,8 +64,6 @@ public static class Input
     /// Next frame, IMGUI control number n (as numbered by GuiRecorder) gets a click: mouse moved to it, Mouse0 tapped,
     /// MouseDown then MouseUp events; its Button returns true in the MouseUp event.
     public static void QueueClick(int control) => pointer.Enqueue((control, null));
-    /// Next frame, slider number n returns value during the MouseDown event.
-    public static void QueueSlide(int control, float value) => pointer.Enqueue((control, value));
 
     static bool IsMouse(KeyCode k) => k >= KeyCode.Mouse0 && k <= KeyCode.Mouse6;
     static bool Held(KeyCode a, KeyCode b) => (held.Contains(a) && !releaseAtEnd.Contains(a)) || (held.Contains(b) && !releaseAtEnd.Contains(b));

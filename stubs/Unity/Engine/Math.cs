@@ -8,9 +8,6 @@ public struct Vector2
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
     public static Vector2 zero => default;
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
-    public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
     public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
     public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
     public override string ToString() => $"({x:0.00}, {y:0.00})";
@@ -21,8 +18,6 @@ public struct Vector3
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
     public static Vector3 zero => default;
-    public static Vector3 one => new(1f, 1f, 1f);
-    public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
     public override string ToString() => $"({x:0.00}, {y:0.00}, {z:0.00})";
 }
 
@@ -64,7 +59,7 @@ public class RectOffset
 
 public struct Matrix4x4
 {
-    public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
+    public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m33;
     public static Matrix4x4 identity => new() { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
     public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
@@ -80,15 +75,6 @@ public struct Matrix4x4
     }
 
     public Vector3 MultiplyPoint(Vector3 p) => new(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-    /// Inverse of the 2D part (GUI space is flat): solves the x/y rows for a screen point.
-    internal Vector2 InversePoint2D(Vector2 p)
-    {
-        float det = m00 * m11 - m01 * m10;
-        if (Math.Abs(det) < 1e-12f) return p;
-        float px = p.x - m03, py = p.y - m13;
-        return new((px * m11 - py * m01) / det, (py * m00 - px * m10) / det);
-    }
 }
 
 public static class Mathf
@@ -98,7 +84,6 @@ public static class Mathf
     public static float Max(float a, float b) => a > b ? a : b;
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
-    public static float Clamp01(float value) => Clamp(value, 0f, 1f);
     public static float Round(float f) => (float)Math.Round(f);
     public static int RoundToInt(float f) => (int)Math.Round(f);
 }

@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine;
 
-public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+public enum HideFlags { HideAndDontSave = 61 }
 
 public class Object
 {
@@ -50,11 +50,9 @@ public class GameObject : Object
     bool active = true;
 
     public GameObject(string name) { this.name = name; }
-    public GameObject() : this("New Game Object") { }
 
     public bool activeSelf => active;
     public bool activeInHierarchy => active && !m_Dead;
-    public GameObject gameObject => this;
 
     public T AddComponent<T>() where T : Component
     {
@@ -68,12 +66,6 @@ public class GameObject : Object
             if (activeInHierarchy) mb.Wake();
         }
         return c;
-    }
-
-    public T GetComponent<T>()
-    {
-        foreach (var c in components) if (!c.m_Dead && c is T t) return t;
-        return default;
     }
 
     public void SetActive(bool value)
@@ -99,7 +91,6 @@ public class Component : Object
 {
     internal GameObject m_GameObject;
     public GameObject gameObject => m_GameObject;
-    public T GetComponent<T>() => m_GameObject == null ? default : m_GameObject.GetComponent<T>();
     internal override void Kill() { base.Kill(); m_GameObject?.components.Remove(this); }
 }
 
@@ -217,8 +208,6 @@ public static class Debug
         lock (Lines) Lines.Add(line);
         Console.Out.WriteLine(line);
     }
-    public static void Log(object message) => Write("Info", message);
-    public static void LogWarning(object message) => Write("Warning", message);
     public static void LogError(object message) => Write("Error", message);
     /// One line on the log; the full exception with its stack goes to Console.Error.
     public static void LogException(Exception exception)
