@@ -1,4 +1,4 @@
-// Stand-in for Unity IMGUI: GUI/GUILayout with a simple flow layout, clicks and slides fed by Input, drawing recorded by GuiRecorder.
+// Stand-in for Unity IMGUI: GUI/GUILayout with a simple flow layout, clicks fed by Input, drawing recorded by GuiRecorder.
 using System;
 using System.Collections.Generic;
 
@@ -145,14 +145,6 @@ internal static class GuiState
         if (e.type != EventType.MouseUp || Input.ClickControl != id) return false;
         e.Use();
         return true;
-    }
-
-    internal static float Slid(int id, float value, float min, float max)
-    {
-        var e = Event.current;
-        if (e.type != EventType.MouseDown || Input.SlideControl != id) return value;
-        e.Use();
-        return Math.Clamp(Input.SlideValue, Math.Min(min, max), Math.Max(min, max));
     }
 
     static Group Top()
@@ -313,8 +305,8 @@ public class GUILayout
     {
         GuiState.Check();
         var r = GuiState.Place(options, 100f, 18f);
-        int id = GuiState.Draw("slider", $"{value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)} ({leftValue.ToString(System.Globalization.CultureInfo.InvariantCulture)}..{rightValue.ToString(System.Globalization.CultureInfo.InvariantCulture)})", r, true);
-        return GuiState.Slid(id, value, leftValue, rightValue);
+        GuiState.Draw("slider", $"{value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)} ({leftValue.ToString(System.Globalization.CultureInfo.InvariantCulture)}..{rightValue.ToString(System.Globalization.CultureInfo.InvariantCulture)})", r, true);
+        return value; // the host feeds no drags, so a slider is never moved
     }
 
     public static void Space(float pixels) { GuiState.Check(); GuiState.Space(pixels); }

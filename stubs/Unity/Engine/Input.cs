@@ -43,13 +43,12 @@ public static class Input
 {
     static readonly HashSet<KeyCode> held = new(), down = new(), releaseAtEnd = new();
     static readonly List<(KeyCode key, bool down)> pending = new();
-    static readonly Queue<(int control, float? slide)> pointer = new();
+    static readonly Queue<int> pointer = new();
     static Vector3 mouse;
     static float pendingScroll;
     static Vector2 scroll;
     internal static readonly List<Event> Events = new();
-    internal static int ClickControl, SlideControl;
-    internal static float SlideValue;
+    internal static int ClickControl;
 
     public static bool GetKey(KeyCode key) => held.Contains(key);
     public static bool GetKeyDown(KeyCode key) => down.Contains(key);
@@ -63,7 +62,7 @@ public static class Input
     public static void SetScroll(float delta) => pendingScroll += delta;
     /// Next frame, IMGUI control number n (as numbered by GuiRecorder) gets a click: mouse moved to it, Mouse0 tapped,
     /// MouseDown then MouseUp events; its Button returns true in the MouseUp event.
-    public static void QueueClick(int control) => pointer.Enqueue((control, null));
+    public static void QueueClick(int control) => pointer.Enqueue(control);
 
     static bool IsMouse(KeyCode k) => k >= KeyCode.Mouse0 && k <= KeyCode.Mouse6;
     static bool Held(KeyCode a, KeyCode b) => (held.Contains(a) && !releaseAtEnd.Contains(a)) || (held.Contains(b) && !releaseAtEnd.Contains(b));
@@ -81,7 +80,7 @@ public static class Input
     {
         down.Clear();
         Events.Clear();
-        ClickControl = SlideControl = 0;
+        ClickControl = 0;
         foreach (var (k, d) in pending)
         {
             if (d)
@@ -100,12 +99,12 @@ public static class Input
         pending.Clear();
         if (pointer.Count > 0)
         {
-            var (n, slide) = pointer.Dequeue();
+            int n = pointer.Dequeue();
             var item = GuiRecorder.Control(n);
             if (item != null) mouse = new Vector3(item.Point.x, Screen.height - item.Point.y, 0f);
             if (held.Add(KeyCode.Mouse0)) down.Add(KeyCode.Mouse0);
             releaseAtEnd.Add(KeyCode.Mouse0);
-            if (slide.HasValue) { SlideControl = n; SlideValue = slide.Value; } else ClickControl = n;
+            ClickControl = n;
             Events.Add(NewEvent(EventType.MouseDown));
             Events.Add(NewEvent(EventType.MouseUp));
         }
