@@ -49,6 +49,7 @@ public sealed class GameWorld : IDisposable
     ResearchContainer _research;
     SkillsContainer _skills;
     EntityQuery _transforms;
+    Entity _sessionTime;
     int _nextObjectId = 1;
 
     static readonly Type[] GroupTypes = { typeof(InputGroup), typeof(PhysicsSystemsGroup), typeof(FightGroup), typeof(PathFindingGroup) };
@@ -68,7 +69,7 @@ public sealed class GameWorld : IDisposable
         GameState.CommonState = new() { populationMaxValue = 100 };
 
         em.CreateEntity(typeof(GameRunningSingleton));
-        em.CreateEntity(typeof(CurrentSessionTimeSingleton));
+        _sessionTime = em.CreateEntity(typeof(CurrentSessionTimeSingleton));
         // Damage factor by armour (rows: Unarmored, Light, Heavy) and weapon (columns: Blade, Pierce, Blunt, Magic).
         _armorMatrix = new NativeArray<float>(new float[] { 1f, 1f, 1f, 1f, 1f, 0.8f, 1.1f, 1f, 0.7f, 0.5f, 1.3f, 1.2f }, Allocator.Persistent);
         var settings = em.CreateEntity(typeof(CurrentSettingsSingleton));
@@ -345,9 +346,7 @@ public sealed class GameWorld : IDisposable
     {
         ElapsedTime += DeltaTime;
         World.SetTime(new TimeData(ElapsedTime, DeltaTime));
-        var em = EntityManager;
-        var time = em.CreateEntityQuery(typeof(CurrentSessionTimeSingleton));
-        time.SetSingleton(new CurrentSessionTimeSingleton { elapsedTime = (float)ElapsedTime });
+        EntityManager.SetComponentData(_sessionTime, new CurrentSessionTimeSingleton { elapsedTime = (float)ElapsedTime });
         using (var entities = _transforms.ToEntityArray(Allocator.Temp))
             foreach (var e in entities) SyncTransform(e);
         World.Update();

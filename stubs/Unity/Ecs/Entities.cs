@@ -208,7 +208,6 @@ public class EntityQuery
         return a.Length == 1 ? a[0] : throw new InvalidOperationException($"Singleton query needs exactly one entity, found {a.Length}");
     }
     public T GetSingleton<T>() where T : struct, IComponentData => _em.GetComponentData<T>(GetSingletonEntity());
-    public void SetSingleton<T>(T value) where T : struct, IComponentData => _em.SetComponentData(GetSingletonEntity(), value);
     public void Dispose() { }
 }
 
