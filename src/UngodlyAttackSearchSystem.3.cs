@@ -356,8 +356,8 @@ namespace UngodlyDNO {
 					ResetUnitTargets(ref state, ref random, true);
 				}
 				else if (!inLine && !canMove) {
-					// A path is requested only when the unit's own position maps to its recorded
-					// area id, and the path is requested toward the unit's own position.
+					// ourPosition holds the target's move position. A path is requested toward it
+					// only when it maps to the unit's recorded area id.
 					if (_globalMap.GetAreaIdByPosition(ourPosition) == state.AreaId)
 						RequestPath(ref state, ourPosition);
 				}

@@ -154,6 +154,7 @@ namespace UngodlyDNO
                 foundTargetDistanceSq = float.MaxValue;
 
                 float healthPercentage = float.MaxValue;
+                float foundHealthPercentage = float.MaxValue;
                 float skillCastMinRange = state.CastRangeMin(EnumsStorage.UnitSkillType.Heal);
                 float skillCastMaxRange = state.CastRangeMax(EnumsStorage.UnitSkillType.Heal);
                 state.MapFriendly.BeginIterateParallel(
@@ -260,11 +261,13 @@ namespace UngodlyDNO
                     // Both range bounds are padded by the target radius plus 0.2. For example, max
                     // range 10 and radius 0.5 give 10.7 squared, which is 114.49, so a target's
                     // edge can be in range while its centre is not. Among passing candidates, a
-                    // nearer or equal one replaces the current one.
+                    // more wounded one, or an equally wounded nearer or equal one, replaces the
+                    // current one.
                     if (distanceSq <= math.pow(skillCastMaxRange + unitRadius, 2) &&
-                        distanceSq <= foundTargetDistanceSq &&
+                        (possibleTargetHealthPercentage < foundHealthPercentage || distanceSq <= foundTargetDistanceSq) &&
                         distanceSq >= math.pow(skillCastMinRange + unitRadius, 2))
                     {
+                        foundHealthPercentage = possibleTargetHealthPercentage;
                         foundTarget = unit;
                         foundTargetPosition = possibleTargetPosition;
                         foundTargetDistanceSq = distanceSq;
@@ -541,11 +544,11 @@ namespace UngodlyDNO
                         );
 
                     // A melee player unit in a known area keeps a building only while that
-                    // building has an edge point reachable from the unit's area. This overrides
-                    // the general result above.
+                    // building has an edge point reachable from the unit's area, on top of the
+                    // general result above.
                     if (!state.IsEnemy && state.IsMelee && _buildingBaseDataRO.HasComponent(targetEntity) && state.AreaId > 0)
                     {
-                        targetInvalid = !math.any(_globalMap.GetBuildingEdgePoints(_buildingBaseDataRO[targetEntity].currentMapWorldBounds, out float2x4 _, out int4 _, out int4 _, state.AreaId));
+                        targetInvalid |= !math.any(_globalMap.GetBuildingEdgePoints(_buildingBaseDataRO[targetEntity].currentMapWorldBounds, out float2x4 _, out int4 _, out int4 _, state.AreaId));
                     }
 
                     // Check for gate and empty gate attr combination marked as invalid if collision over

@@ -94,8 +94,8 @@ namespace UngodlyDNO
 
                     _currentTargetPower = 0;
                     
-                    if (_hasFightTarget)
-                        _currentTargetPower = _unitData.powerLevel;
+                    if (_hasFightTarget && jobData._unitBaseDataRO.HasComponent(fightTargetData.Target))
+                        _currentTargetPower = jobData._unitBaseDataRO[fightTargetData.Target].value.Value.powerLevel;
                     
                     // Speed multipliers stack multiplicatively. For example, a rate of 2 with rage
                     // at 0.5 and berserk at 0.8 gives 0.8. They must be applied before attackRate

@@ -372,11 +372,11 @@ namespace UngodlyDNO
                     {
                         UnitBaseData unit = UnitAffect.GetData(source);
                         float band = unit.maxAttackRange - unit.minAttackRange;
-                        float bandSq = band * band;
+                        float bandSq = band * (unit.maxAttackRange + unit.minAttackRange);
                         if (bandSq > 1e-4f)
                         {
                             // Interpolates on squared distances. Example: min 5, max 15, distance
-                            // 10 gives (100 - 25) / 100 = 0.75. Scale stays 1 without UnitBase
+                            // 10 gives (100 - 25) / (225 - 25) = 0.375. Scale stays 1 without UnitBase
                             // data or with an empty band.
                             scale = math.clamp(math.distancesq(hit, muzzle.xz) - unit.minAttackRange * unit.minAttackRange, 0f, bandSq) / bandSq;
                         }

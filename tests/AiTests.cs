@@ -1,8 +1,10 @@
 using System.Linq;
 using Components.RawComponents;
 using Components.Skills;
+using Components;
 using Game;
 using UngodlyDNO;
+using Unity.Mathematics;
 using Unity.Transforms;
 using Xunit;
 
@@ -51,6 +53,29 @@ public class AiTests
         Assert.Equal(5, Hp("dying")); // out of cast range
         Assert.True(Has<HealSkillData>("medic"));
         Assert.Equal(1, UngodlyStats.AiTriage);
+        Assert.Equal(0, UngodlyStats.AiErrors);
+
+        // The game's own search (Triage off) also heals the more wounded of two allies in range, though it stands farther.
+        Harness.World(Field);
+        Harness.Run("set Healer Triage false", "unit medic friendly healer 0 0", "unit scratched friendly melee 2 0 hp=80",
+            "unit wounded friendly melee 2 1.2 hp=30", "frames 3", "set Healer Triage true");
+        Assert.Equal(30 + SkillCastSystem.HealAmount, Hp("wounded"));
+        Assert.Equal(80, Hp("scratched"));
+    }
+
+    [Fact]
+    public void MeleeUnitDropsBuildingPendingDestruction()
+    {
+        Harness.World(Field);
+        Harness.Run("unit knight friendly melee 0 0");
+        var em = Game.EntityManager;
+        var hall = em.CreateEntity();
+        em.AddComponentData(hall, new Translation { Value = new float3(4, 0, 0) });
+        em.AddComponentData(hall, new BuildingBase { currentMapWorldBounds = new float4(3, -1, 5, 1) });
+        em.AddComponentData(hall, new DelayedDestroy());
+        em.AddComponentData(Game["knight"], new FightTarget(hall));
+        Harness.Run("frames 30");
+        Assert.Equal(0f, X("knight")); // dropped: it does not walk to the hall
         Assert.Equal(0, UngodlyStats.AiErrors);
     }
 
