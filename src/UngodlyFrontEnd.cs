@@ -525,15 +525,15 @@ namespace UngodlyDNO
             float uptime = Time.realtimeSinceStartup - _startTime;
             // The BepInEx plugin object counts as stalled after 120 frames without Update.
             // _stallReported is shared, so at most one of these two warnings is ever logged.
-            if (!_stallReported && SourceSeen[0] &&
-                frame - LastSourceFrame[0] > 120)
+            if (!_stallReported && SourceSeen[(int)FrontEndSource.Plugin] &&
+                frame - LastSourceFrame[(int)FrontEndSource.Plugin] > 120)
             {
                 _stallReported = true;
                 UngodlyPlugin.Log.LogWarning("[FrontEnd] The BepInEx plugin object stopped receiving Update (destroyed or disabled). The Ungodly UI host and the PlayerLoop hook keep the menu working.");
             }
             // The 20 s thresholds are real time since Initialize, so they are not affected by
             // Time.timeScale.
-            if (!_stallReported && !SourceSeen[0] &&
+            if (!_stallReported && !SourceSeen[(int)FrontEndSource.Plugin] &&
                 uptime > 20f)
             {
                 _stallReported = true;
