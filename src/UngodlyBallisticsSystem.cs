@@ -267,7 +267,7 @@ namespace UngodlyDNO
             private bool Solve(ref ProjectileFlyData fly, float3 position, ref Unity.Mathematics.Random rnd, ref int lead, ref int raised, ref int kept)
             {
                 // Projectiles with this skill type are never re-aimed.
-                if ((int)fly.unitSkillType == 0x100000)
+                if (fly.unitSkillType == EnumsStorage.UnitSkillType.Meteor)
                 {
                     return false;
                 }
@@ -319,7 +319,7 @@ namespace UngodlyDNO
 
                 // Explosive payloads and this skill type aim at the target's base instead of its
                 // mid-height.
-                bool lowPath = basePayload.explosive || (int)fly.unitSkillType == 0x10000;
+                bool lowPath = basePayload.explosive || fly.unitSkillType == EnumsStorage.UnitSkillType.ImpactCast;
 
                 float3 muzzle = fly.spawnPosition;
                 float3 targetPos = TranslationRO[target].Value;
@@ -354,7 +354,7 @@ namespace UngodlyDNO
                 }
 
                 // Offset of this shot from the aim point, kept for spread-out multishots.
-                float2 fireLine = muzzle.xz + horizontalVelocity * (float)flightLen - aim.xz;
+                float2 fireLine = muzzle.xz + horizontalVelocity * flightLen - aim.xz;
                 // Example: spread 1 gives a window of 1.4643.
                 float window = basePayload.spread * 1.4143f + 0.05f;
                 if (Tune.KeepMultishot && math.length(fireLine) > window)
