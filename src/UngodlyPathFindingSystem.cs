@@ -483,9 +483,9 @@ namespace UngodlyDNO
                         // A region id <= 0 means the point is not on a playable region. A
                         // different areaId means the two regions are not connected.
                         if (fromRegion <= 0 || toRegion <= 0 ||
-                            !Regions.TryGetValue(fromRegion, out Region start2) ||
+                            !Regions.TryGetValue(fromRegion, out Region startRegion) ||
                             !Regions.TryGetValue(toRegion, out Region goal) ||
-                            start2.areaId != goal.areaId)
+                            startRegion.areaId != goal.areaId)
                         {
                             Invalid(request);
                             invalid++;
@@ -528,12 +528,12 @@ namespace UngodlyDNO
                         {
                             int current = regionScratch[span.x + i];
                             int next = regionScratch[span.x + i + 1];
-                            var span2Key = new FlowFieldKey(current, next, false);
-                            if (Regions.TryGetValue(current, out Region region) && EnsureField(span2Key, region, next, false))
+                            var linkKey = new FlowFieldKey(current, next, false);
+                            if (Regions.TryGetValue(current, out Region region) && EnsureField(linkKey, region, next, false))
                             {
                                 fieldsMade++;
                             }
-                            MapKey(id, current, span2Key);
+                            MapKey(id, current, linkKey);
                         }
 
                         Ready(request, id);
@@ -649,8 +649,8 @@ namespace UngodlyDNO
 
                 // Looked up without a check because the caller has already confirmed that both ids
                 // exist.
-                Region region = Regions[goal];
-                float2 goalCenter = Center(region);
+                Region goalRegion = Regions[goal];
+                float2 goalCenter = Center(goalRegion);
 
                 var cost = new NativeParallelHashMap<int, float>(64, Allocator.Temp);
                 var origin = new NativeParallelHashMap<int, int>(64, Allocator.Temp);
@@ -683,7 +683,7 @@ namespace UngodlyDNO
                         closed.Add(item.Id);
                         Region current = Regions[item.Id];
                         float g = cost[item.Id];
-                        float2 origin2 = Center(current);
+                        float2 currentCenter = Center(current);
 
                         for (int i = 0; i < current.LinksCount; i++)
                         {
@@ -711,7 +711,7 @@ namespace UngodlyDNO
                             if (DistanceRouting)
                             {
                                 float2 mid = LinkMid(link);
-                                step = math.distance(origin2, mid) + math.distance(mid, Center(next));
+                                step = math.distance(currentCenter, mid) + math.distance(mid, Center(next));
                             }
                             else
                             {
@@ -737,11 +737,10 @@ namespace UngodlyDNO
                             cost[nxt] = candidate;
                             origin[nxt] = item.Id;
 
-                            // region here is the goal region loaded above. The heuristic follows
-                            // the step-cost choice.
+                            // The heuristic follows the step-cost choice.
                             float h = DistanceRouting ?
                                 math.distance(Center(next), goalCenter) :
-                                UtilityMethods.HeuristicValue(next.minBounds / 20, region.minBounds / 20);
+                                UtilityMethods.HeuristicValue(next.minBounds / 20, goalRegion.minBounds / 20);
 
                             Push(ref heap, new HeapItem { F = candidate + h, Id = nxt });
                         }
@@ -882,22 +881,22 @@ namespace UngodlyDNO
                             // Seed cells carry a fixed unit push across the link: +y or +x when
                             // the link's origin lies past the region's max edge (it was clamped),
                             // otherwise -y or -x.
-                            float2 supports = horizontal
+                            float2 seedForce = horizontal
                                 ? (link.origin.y > region.maxBounds.y ? new float2(0f, 1f) : new float2(0f, -1f))
                                 : (link.origin.x <= region.maxBounds.x ? new float2(-1f, 0f) : new float2(1f, 0f));
 
                             for (int j = 0; j < link.length; j++)
                             {
-                                int2 planar = origin + (horizontal ? new int2(j, 0) : new int2(0, j)) - region.minBounds;
-                                if (planar.x < 0 || planar.y < 0 || planar.x >= width || planar.y >= height)
+                                int2 tile = origin + (horizontal ? new int2(j, 0) : new int2(0, j)) - region.minBounds;
+                                if (tile.x < 0 || tile.y < 0 || tile.x >= width || tile.y >= height)
                                 {
                                     continue;
                                 }
 
-                                int index = planar.y * width + planar.x;
+                                int index = tile.y * width + tile.x;
                                 cost[index] = 0;
                                 kind[index] = 2;
-                                sources[index] = supports;
+                                sources[index] = seedForce;
                                 PushInt(ref heap, new int2(0, index));
                             }
                         }
