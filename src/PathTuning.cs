@@ -1,13 +1,4 @@
-using Components;
-using static Components.Navigation;
-using Systems;
-using Unity.Burst;
-using Unity.Collections;
-using Unity.Entities;
-using Unity.Jobs;
 using Unity.Mathematics;
-using Utility;
-using Utility.NativeContainers;
 
 namespace UngodlyDNO
 {
