@@ -267,7 +267,7 @@ namespace UngodlyDNO
             private bool Solve(ref ProjectileFlyData fly, float3 position, ref Unity.Mathematics.Random rnd, ref int lead, ref int raised, ref int kept)
             {
                 // Projectiles with this skill type are never re-aimed.
-                if (fly.unitSkillType == EnumsStorage.UnitSkillType.Meteor)
+                if ((int)fly.unitSkillType == 0x100000)
                 {
                     return false;
                 }
@@ -319,7 +319,7 @@ namespace UngodlyDNO
 
                 // Explosive payloads and this skill type aim at the target's base instead of its
                 // mid-height.
-                bool lowPath = basePayload.explosive || fly.unitSkillType == EnumsStorage.UnitSkillType.ImpactCast;
+                bool lowPath = basePayload.explosive || (int)fly.unitSkillType == 0x10000;
 
                 float3 muzzle = fly.spawnPosition;
                 float3 targetPos = TranslationRO[target].Value;
