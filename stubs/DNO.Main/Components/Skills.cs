@@ -36,7 +36,7 @@ public struct KamikazeSkill
 
 public enum CocoonState { InWaiting, Active }
 
-/// Cooldown components: present while the skill recharges; value = seconds left.
+/// Cooldown components: present while the skill recharges; cooldown = seconds left.
 public struct HealSkillData : IComponentData { public float cooldown; public HealSkillData(float cooldown) => this.cooldown = cooldown; }
 public struct EnemyResurrectionSkillData : IComponentData { public float cooldown; public EnemyResurrectionSkillData(float cooldown) => this.cooldown = cooldown; }
 public struct PlayerResurrectionSkillData : IComponentData { public float cooldown; public PlayerResurrectionSkillData(float cooldown) => this.cooldown = cooldown; }
