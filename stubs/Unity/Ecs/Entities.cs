@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Unity.Collections;
 
 namespace Unity.Entities;
@@ -82,7 +83,7 @@ sealed class Chunk
         foreach (var t in types)
             Cols[t] = (Column)Activator.CreateInstance(
                 (typeof(IBufferElementData).IsAssignableFrom(t) ? typeof(BufferColumn<>) : typeof(Column<>)).MakeGenericType(t),
-                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, new object[] { Ents.Length }, null);
+                BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { Ents.Length }, null);
     }
     internal int AddRow(Entity e)
     {

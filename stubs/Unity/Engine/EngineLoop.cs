@@ -1,5 +1,6 @@
 // Stand-in for the Unity player's frame: clocks, screen, cursor, and the frame parts the host composes (EngineLoop).
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine;
 
@@ -64,7 +65,7 @@ public static class EngineLoop
     /// Layout, then each input event of this frame, then Repaint (recorded by GuiRecorder), with Event.current set.
     public static void OnGUI()
     {
-        var events = new System.Collections.Generic.List<Event> { Input.NewEvent(EventType.Layout) };
+        var events = new List<Event> { Input.NewEvent(EventType.Layout) };
         events.AddRange(Input.Events);
         events.Add(Input.NewEvent(EventType.Repaint));
         foreach (var e in events)

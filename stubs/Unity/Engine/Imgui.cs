@@ -1,6 +1,7 @@
 // Stand-in for Unity IMGUI: GUI/GUILayout with a simple flow layout, clicks fed by Input, drawing recorded by GuiRecorder.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace UnityEngine;
 
@@ -305,7 +306,7 @@ public class GUILayout
     {
         GuiState.Check();
         var r = GuiState.Place(options, 100f, 18f);
-        GuiState.Draw("slider", $"{value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)} ({leftValue.ToString(System.Globalization.CultureInfo.InvariantCulture)}..{rightValue.ToString(System.Globalization.CultureInfo.InvariantCulture)})", r, true);
+        GuiState.Draw("slider", $"{value.ToString("0.###", CultureInfo.InvariantCulture)} ({leftValue.ToString(CultureInfo.InvariantCulture)}..{rightValue.ToString(CultureInfo.InvariantCulture)})", r, true);
         return value; // the host feeds no drags, so a slider is never moved
     }
 

@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 
@@ -195,7 +196,7 @@ public class MonoBehaviour : Behaviour
 public static class Resources
 {
     /// Every live behaviour of type T, inactive and hidden ones included.
-    public static T[] FindObjectsOfTypeAll<T>() where T : Object => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OfType<T>(MonoBehaviour.Live));
+    public static T[] FindObjectsOfTypeAll<T>() where T : Object => MonoBehaviour.Live.OfType<T>().ToArray();
 }
 
 public static class Debug
