@@ -43,7 +43,7 @@ public static class Input
 {
     static readonly HashSet<KeyCode> held = new(), down = new(), releaseAtEnd = new();
     static readonly List<(KeyCode key, bool down)> pending = new();
-    static readonly Queue<int> pointer = new();
+    static readonly Queue<int> clicks = new();
     static Vector3 mouse;
     static float pendingScroll;
     static Vector2 scroll;
@@ -62,7 +62,7 @@ public static class Input
     public static void SetScroll(float delta) => pendingScroll += delta;
     /// Next frame, IMGUI control number n (as numbered by GuiRecorder) gets a click: mouse moved to it, Mouse0 tapped,
     /// MouseDown then MouseUp events; its Button returns true in the MouseUp event.
-    public static void QueueClick(int control) => pointer.Enqueue(control);
+    public static void QueueClick(int control) => clicks.Enqueue(control);
 
     static bool IsMouse(KeyCode k) => k >= KeyCode.Mouse0 && k <= KeyCode.Mouse6;
     static bool Held(KeyCode a, KeyCode b) => (held.Contains(a) && !releaseAtEnd.Contains(a)) || (held.Contains(b) && !releaseAtEnd.Contains(b));
@@ -97,9 +97,9 @@ public static class Input
             }
         }
         pending.Clear();
-        if (pointer.Count > 0)
+        if (clicks.Count > 0)
         {
-            int n = pointer.Dequeue();
+            int n = clicks.Dequeue();
             var item = GuiRecorder.Control(n);
             if (item != null) mouse = new Vector3(item.Point.x, Screen.height - item.Point.y, 0f);
             if (held.Add(KeyCode.Mouse0)) down.Add(KeyCode.Mouse0);
