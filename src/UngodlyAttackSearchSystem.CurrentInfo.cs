@@ -99,7 +99,7 @@ namespace UngodlyDNO
                     
                     // Speed multipliers stack multiplicatively. For example, a rate of 2 with rage
                     // at 0.5 and berserk at 0.8 gives 0.8. They must be applied before attackRate
-                    // is used at 143 and 148.
+                    // is used for the attack cooldown below.
                     if (_hasRageSkillData)
                     {
                         var rageSkill = new RageSkill();
@@ -151,8 +151,8 @@ namespace UngodlyDNO
                     if (_hasAttackCooldown)
                     {
                         // When a melee swing has started outside a fight, the cooldown is set to
-                        // the full attack rate. The check at 148 then does not see the unit as
-                        // mid-attack.
+                        // the full attack rate. The attack-in-progress check below then does not
+                        // see the unit as mid-attack.
                         if (jobData._attackCooldownDataRW[e].IsMeleeAttackStarted && !InFight)
                         {
                             var attackCooldown = jobData._attackCooldownDataRW[e];
