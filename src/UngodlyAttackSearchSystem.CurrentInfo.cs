@@ -552,9 +552,9 @@ namespace UngodlyDNO
                     {
                         UnitBaseData ud = UnitAffect.GetData(entities[i]);
                         // The estimate is damage per attack interval, with the divisor floored at
-                        // SEARCH_SIEGE_RADIUS so a zero rate cannot divide by zero. When the rate
+                        // 0.1 so a zero rate cannot divide by zero. When the rate
                         // is above the floor, damage 12 at rate 2 adds 6.
-                        Incoming.Add(target, ud.damage / math.max(ud.attackRate, SEARCH_SIEGE_RADIUS));
+                        Incoming.Add(target, ud.damage / math.max(ud.attackRate, 0.1f));
                     }
                     catch (Exception ex) { UngodlyStats.Fail(ref UngodlyStats.AiErrors, ex); }
                 }

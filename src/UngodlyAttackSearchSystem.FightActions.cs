@@ -345,7 +345,7 @@ namespace UngodlyDNO
                     state.UngSearchRange   = state.AttackSearchRangeMax;
                     // This uses the same damage-per-rate form as the candidate DPS in UngScore, so
                     // the threat ratio compares like with like.
-                    state.UngMyDps         = state.UnitData.damage / math.max(state.UnitData.attackRate, SEARCH_SIEGE_RADIUS);
+                    state.UngMyDps         = state.UnitData.damage / math.max(state.UnitData.attackRate, 0.1f);
                 }
 
                 // utility score of a candidate
@@ -383,7 +383,7 @@ namespace UngodlyDNO
                     if (candidateIsUnit && tune.WThreat > 0f)
                     {
                         var candUnit = _unitAffectUtility.GetData(candidate);
-                        var candDps  = candUnit.damage / math.max(candUnit.attackRate, SEARCH_SIEGE_RADIUS);
+                        var candDps  = candUnit.damage / math.max(candUnit.attackRate, 0.1f);
                         // The ratio stays in 0..1. For example, a candidate DPS of 30 against our
                         // 10 gives 0.75.
                         score = UtilityCurves.Apply(score, UtilityCurves.Threat, candDps / math.max(candDps + state.UngMyDps, 0.001f), tune.WThreat, power);
