@@ -168,7 +168,7 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
                             false, UnitSkillType.None, true) &&
                         nearUnit != target &&
                         nearUnitDistanceSq <= math.pow(
-                            _unitSizeBaseDataRO[nearUnit].value.Value.radius + 5f + state.UnitSizeData.radius, 2))
+                            _unitSizeBaseDataRO[nearUnit].value.Value.radius + SWITCH_MAX_DISTANCE + state.UnitSizeData.radius, 2))
                     {
                         SetFightTarget(nearUnit, nearUnitDistanceSq, nearUnitPosition, ref state, ref random);
                     }
@@ -249,7 +249,7 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
                     if (unitFound)
                     {
                         switchDistanceSq = state.IsMelee
-                            ? math.pow(_unitSizeBaseDataRO[unit].value.Value.radius + 5f + state.UnitSizeData.radius, 2)
+                            ? math.pow(_unitSizeBaseDataRO[unit].value.Value.radius + SWITCH_MAX_DISTANCE + state.UnitSizeData.radius, 2)
                             : math.min(SWITCH_MAX_DISTANCE_RANGE_SQ, state.AttackSearchRangeMaxSq);
                     }
 
@@ -271,7 +271,7 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
                          UngRangedPrefers(ref state, unit, unitDistanceSq, target, targetDistanceSq, isBuilding)) ||
                         (state.IsMelee &&
                          unitDistanceSq <= math.pow(
-                             _unitSizeBaseDataRO[unit].value.Value.radius + 5f + state.UnitSizeData.radius, 2));
+                             _unitSizeBaseDataRO[unit].value.Value.radius + SWITCH_MAX_DISTANCE + state.UnitSizeData.radius, 2));
 
                     if (switchToUnit)
                     {
@@ -685,7 +685,7 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
             if (isSwitchFromTarget)
             {
                 searchRangeMax = state.IsMelee
-                    ? state.UnitSizeData.radius + 5f
+                    ? state.UnitSizeData.radius + SWITCH_MAX_DISTANCE
                     : math.min(SWITCH_MAX_DISTANCE_RANGE, state.AttackSearchRangeMax);
             }
 
