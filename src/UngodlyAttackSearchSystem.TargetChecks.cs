@@ -691,10 +691,10 @@ namespace UngodlyDNO
                     !(!state.InHold || state.InAttackInMove || state.InForceCast(skillType) || state.InPatrol || state.InForceAttack) ||
                     (
                         state.NavigationAgentStatus.RequestInProgress &&
-                        math.distancesq(state.NavigationAgentTarget.RequestPosition, targetMovePosition) <= 1) ||
+                        math.distancesq(state.NavigationAgentTarget.RequestPosition, targetMovePosition) <= TARGET_MOVE_DELTA_SQUARED) ||
                     (
                         state.NavigationAgentStatus.CurrentStatus == EnumsStorage.PathRequestStatus.Canceled &&
-                        math.distancesq(state.NavigationAgentTarget.TargetPosition, targetMovePosition) <= 1);
+                        math.distancesq(state.NavigationAgentTarget.TargetPosition, targetMovePosition) <= TARGET_MOVE_DELTA_SQUARED);
             }
 
             /// <summary>
@@ -787,10 +787,10 @@ namespace UngodlyDNO
                     !(!state.InHold || state.InAttackInMove || state.HasInForceCast || state.InPatrol || state.InForceAttack) ||
                     (
                         state.NavigationAgentStatus.RequestInProgress &&
-                        math.distancesq(state.NavigationAgentTarget.RequestPosition, targetMovePosition) <= 1) ||
+                        math.distancesq(state.NavigationAgentTarget.RequestPosition, targetMovePosition) <= TARGET_MOVE_DELTA_SQUARED) ||
                     (
                         state.NavigationAgentStatus.CurrentStatus == EnumsStorage.PathRequestStatus.Canceled &&
-                        math.distancesq(state.NavigationAgentTarget.TargetPosition, targetMovePosition) <= 1);
+                        math.distancesq(state.NavigationAgentTarget.TargetPosition, targetMovePosition) <= TARGET_MOVE_DELTA_SQUARED);
             }
 
             void SetCast(ref CurrentInfo state, float2 targetPosition, EnumsStorage.UnitSkillType skillType)
