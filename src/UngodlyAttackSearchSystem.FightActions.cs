@@ -392,8 +392,8 @@ namespace UngodlyDNO
                     if (tune.WCounter > 0f && _ungHasArmorMatrix)
                     {
                         // A candidate without armour data is scored as armour type 0.
-                        var armorType   = _ungArmorDataRO.HasComponent(candidate) ? (int)_ungArmorDataRO[candidate].type : 0;
-                        var matrixIndex = UtilityMethods.GetArmorWeaponMatrixIndex((ArmorType)armorType, state.UnitData.weaponType);
+                        ArmorType armorType = _ungArmorDataRO.HasComponent(candidate) ? _ungArmorDataRO[candidate].type : 0;
+                        var matrixIndex = UtilityMethods.GetArmorWeaponMatrixIndex(armorType, state.UnitData.weaponType);
                         // An index outside the matrix gets the neutral multiplier 1.
                         var matrixValue = matrixIndex >= 0 && matrixIndex < _ungArmorMatrix.Length ? _ungArmorMatrix[matrixIndex] : 1f;
                         // The matrix value is halved, so a multiplier of 2 reaches a curve input

@@ -722,7 +722,7 @@ namespace UngodlyDNO
                     var isGate = _gateStateDataRO.HasComponent(targetEntity);
                     // A building is measured at the closest point of its bounds expanded by
                     // BOUNDS_OFFSET, not at its centre.
-                    rect = (float4)_buildingBaseDataRO[targetEntity].currentMapWorldBounds + BOUNDS_OFFSET;
+                    rect = _buildingBaseDataRO[targetEntity].currentMapWorldBounds + BOUNDS_OFFSET;
                     targetRawPosition = UtilityMethods.ClosestPointOnRect(rect, state.Position.xz);
                     targetAreaId = _globalMap.GetAreaIdByPosition(targetRawPosition);
 
@@ -749,7 +749,7 @@ namespace UngodlyDNO
                     // area, aims at the bounds point closest to where it will stand.
                     if (!state.IsMelee && !state.IsEnemy && state.InForceAttack && math.any(_globalMap.GetBuildingEdgePoints(_buildingBaseDataRO[targetEntity].currentMapWorldBounds, out float2x4 _, out int4 _, out int4 _, state.AreaId)))
                     {
-                        rect = (float4)_buildingBaseDataRO[targetEntity].currentMapWorldBounds + BOUNDS_OFFSET;
+                        rect = _buildingBaseDataRO[targetEntity].currentMapWorldBounds + BOUNDS_OFFSET;
                         targetRawPosition = UtilityMethods.ClosestPointOnRect(rect, targetMovePosition);
                     }
                 }

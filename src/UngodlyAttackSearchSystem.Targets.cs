@@ -521,7 +521,7 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
 
                 // Distance is taken to the nearest point of the padded building bounds, so a large
                 // building counts as in range once its edge is near.
-                float4 bounds = (float4)_buildingBaseDataRO[currentEntity].currentMapWorldBounds + BOUNDS_OFFSET;
+                float4 bounds = _buildingBaseDataRO[currentEntity].currentMapWorldBounds + BOUNDS_OFFSET;
                 float2 closestPoint = ClosestPointOnRect(bounds, state.Position.xz);
                 float2 targetPoint = closestPoint;
                 float distanceSq = math.distancesq(state.Position.xz, targetPoint);
