@@ -29,7 +29,7 @@ namespace UngodlyDNO {
 		internal partial struct SearchJob : IJobEntityBatch {
 			public static SearchJob GetJob(SystemBase system, EntityCommandBuffer.ParallelWriter bufferParallel, SpatialSearchMap friendsSpatialMapAll, SpatialSearchMap enemiesSpatialMapAll, SpatialSearchMap enemiesSpatialMapHighPriority, SpatialSearchMap enemiesSpatialMapMediumPriority, SpatialSearchMap enemiesSpatialMapLowPriority, SpatialSearchMap friendsBuildingSpatialMap, SpatialSearchMap enemiesBuildingSpatialMap, SpatialSearchMap projectileObstaclesMap, SpatialSearchMap corpsesMap, SpatialSearchMap enemyCorpsesMap, Components.RawComponents.FightComponents.UnitFightState.Accessor unitFightStateAccessor, SkillsUtility skillsUtility, GlobalMap globalMapFriendly, GlobalMap globalMapEnemy, Components.Navigation navigationUtility) {
 				GameWorldSettings gameWorldSettings = system.GetSingleton<CurrentSettingsSingleton>().globalSettings.data;
-				SearchJob job = new SearchJob {
+				return new SearchJob {
 					_waveMeleeEnemySearchRect = gameWorldSettings.waveMeleeEnemySettings.searchRect,
 					_waveMeleeEnemySearchRadiusOverride = gameWorldSettings.waveMeleeEnemySettings.searchRadiusOverride,
 
@@ -145,7 +145,6 @@ namespace UngodlyDNO {
 					_populationValue = GameState.CommonState.populationValue,
 					_populationMaxValue = GameState.CommonState.populationMaxValue,
 				};
-				return job;
 			}
 
 			/// <summary>

@@ -205,8 +205,7 @@ namespace UngodlyDNO
             job._ungArmorDataRO = GetComponentDataFromEntity<ArmorData>(isReadOnly: true);
             job._ungInFightDataRO = GetComponentDataFromEntity<Components.RawComponents.InFight>(isReadOnly: true);
 
-            NativeArray<float> armorMatrix;
-            armorMatrix = default;
+            NativeArray<float> armorMatrix = default;
             // GetSingleton throws when the settings singleton is missing or duplicated. In that
             // case armorMatrix stays default, which is not created.
             try

@@ -22,9 +22,8 @@ namespace UngodlyDNO
             /// </summary>
             private bool LineOfSightToTargetClear(ref CurrentInfo state, Entity targetEntity, float3 targetPosition)
             {
-                var s = state;
                 var heightPoint = new float3(0, 0, 0);
-                if (!s.IsMelee && !_buildingBaseDataRO.HasComponent(targetEntity))
+                if (!state.IsMelee && !_buildingBaseDataRO.HasComponent(targetEntity))
                 {
                     float2 from = targetPosition.xz;
                     var delta = from - state.Position.xz;
@@ -411,8 +410,7 @@ namespace UngodlyDNO
                         continue;
                     }
 
-                    var selectedTargetPosition = _translationDataRO[unit].Value.xz;
-                    foundTargetPosition = selectedTargetPosition;
+                    foundTargetPosition = _translationDataRO[unit].Value.xz;
                     foundTargetDistanceSq = math.distancesq(foundTargetPosition, state.Position.xz);
                     return true;
                 }
@@ -467,8 +465,7 @@ namespace UngodlyDNO
                         continue;
                     }
 
-                    var selectedTargetPosition = _translationDataRO[unit].Value.xz;
-                    foundTargetPosition = selectedTargetPosition;
+                    foundTargetPosition = _translationDataRO[unit].Value.xz;
                     foundTargetDistanceSq = math.distancesq(foundTargetPosition, state.Position.xz);
                     return true;
                 }

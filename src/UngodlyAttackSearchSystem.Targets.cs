@@ -742,8 +742,7 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
             float minDistance = float.MaxValue;
             float waveMeleeCandidateEnemyRadius = float.MaxValue;
 
-            SearchJob.CurrentInfo copyState = state;
-            bool applyWaveMeleeLineSearch = copyState.IsWaveEnemy && copyState.IsMelee && !returnFirstAvailable;
+            bool applyWaveMeleeLineSearch = state.IsWaveEnemy && state.IsMelee && !returnFirstAvailable;
 
             map.BeginIterateParallel(state.Position.xz, searchRangeMax, searchRangeMin, _nativeThreadIndex);
 
