@@ -293,7 +293,7 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
             // The buildings chain starts from the incoming Dependency, independent of the units
             // chain, until both are combined below. Populating waits on the clear job, so it never
             // writes over the previous frame's contents.
-            var jobHandle = AttackSearchSystem_LambdaJob_3_Execute(friendsBuildingSpatialMapFromSystem, enemiesBuildingSpatialMapFromSystem, Dependency);
+            var jobHandle = AttackSearch_ClearBuildingsMap_Execute(friendsBuildingSpatialMapFromSystem, enemiesBuildingSpatialMapFromSystem, Dependency);
             jobBuildingsMap = AttackSearch_PopulateBuildingsMap_Execute(friendsBuildingSpatialMapFromSystem, enemiesBuildingSpatialMapFromSystem, jobHandle);
         }
 
@@ -425,7 +425,7 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
         Dependency = cleanupJob.ScheduleParallel(Attack_Search_InconsistentStateCleanup_Query, Dependency);
     }
 
-    private JobHandle AttackSearchSystem_LambdaJob_3_Execute(SpatialSearchMap friendsBuildingSpatialMap, SpatialSearchMap enemiesBuildingSpatialMap, JobHandle __inputDependency)
+    private JobHandle AttackSearch_ClearBuildingsMap_Execute(SpatialSearchMap friendsBuildingSpatialMap, SpatialSearchMap enemiesBuildingSpatialMap, JobHandle __inputDependency)
     {
         return new ClearBuildingsJob
         {
