@@ -341,7 +341,7 @@ namespace UngodlyDNO {
 					return;
 				}
 
-				CalculateChecksWithCastTarget(ref state, targetEntity, state.InForceCastData.skillType, out float2 targetPosition, out float2 ourPosition, out float actualDistance, out bool isInside, out bool inLine, out bool noNeedToMove, out bool canMove);
+				CalculateChecksWithCastTarget(ref state, targetEntity, state.InForceCastData.skillType, out float2 targetPosition, out float2 pathPosition, out float targetDistanceSq, out bool tooClose, out bool inCastRange, out bool inSearchRange, out bool pathRequested);
 
 				// Every branch below must fall through to EndStateSwitch. A return between the two
 				// calls would leave the switch open.
@@ -349,21 +349,21 @@ namespace UngodlyDNO {
 				// The first tick only stores the cast target. Movement and the cast itself wait
 				// for the next tick.
 				if (!state.HasCastTarget(state.InForceCastData.skillType)) { // Instant setup
-					SetCastTarget(targetEntity, actualDistance, targetPosition, ourPosition, ref state, state.InForceCastData.skillType);
+					SetCastTarget(targetEntity, targetDistanceSq, targetPosition, pathPosition, ref state, state.InForceCastData.skillType);
 				}
-				else if (!inLine && state.IsOnTower) {
+				else if (!inCastRange && state.IsOnTower) {
 					ResetUnitTargets(ref state, ref random, true);
 				}
-				else if (!inLine && !canMove) {
-					// ourPosition holds the target's move position. A path is requested toward it
-					// only when it maps to the unit's recorded area id.
-					if (_globalMap.GetAreaIdByPosition(ourPosition) == state.AreaId)
-						RequestPath(ref state, ourPosition);
+				else if (!inCastRange && !pathRequested) {
+					// A path is requested toward the target's move position only when it maps to
+					// the unit's recorded area id.
+					if (_globalMap.GetAreaIdByPosition(pathPosition) == state.AreaId)
+						RequestPath(ref state, pathPosition);
 				}
-				else if (isInside) { // Should exit the tower
+				else if (tooClose) { // Inside the minimum range
 					ResetUnitTargets(ref state, ref random, true);
 				}
-				else if (!state.InCast && inLine) {
+				else if (!state.InCast && inCastRange) {
 					SetCast(ref state, targetPosition, state.InForceCastData.skillType);
 				}
 				_unitFightStateAccessor.EndStateSwitch(state.Entity, ref state.FightState);
@@ -376,34 +376,34 @@ namespace UngodlyDNO {
 					return;
 				}
 
-				CalculateChecksWithTarget(ref state, targetEntity, out float2 targetPosition, out float2 ourPosition, out float actualDistance, out bool isInside, out _, out bool inLine, out _, out bool canMove);
+				CalculateChecksWithTarget(ref state, targetEntity, out float2 pathPosition, out float2 targetPosition, out float targetDistanceSq, out bool tooClose, out _, out bool inAttackRange, out _, out bool pathRequested);
 
 				state.FightState = _unitFightStateAccessor.BeginStateSwitch(state.Entity);
 				// The first tick only stores the fight target. Later ticks decide whether to move,
 				// leave the tower or fight.
 				if (!state.HasFightTarget) { // Instant setup
-					SetFightTarget(targetEntity, actualDistance, targetPosition, ref state, ref random);
+					SetFightTarget(targetEntity, targetDistanceSq, pathPosition, ref state, ref random);
 				}
-				else if (!inLine && state.IsOnTower) {
+				else if (!inAttackRange && state.IsOnTower) {
 					ResetUnitTargets(ref state, ref random, true);
 				}
-				else if (!inLine && !canMove) {
-					// Unlike the forced cast, the path here is requested toward the target's
+				else if (!inAttackRange && !pathRequested) {
+					// Unlike the forced cast, the path here is requested toward the target's move
 					// position with no area check.
-					RequestPath(ref state, targetPosition);
+					RequestPath(ref state, pathPosition);
 				}
-				else if (isInside) { // Should exit the tower
+				else if (tooClose) { // Inside the minimum range
 					ResetUnitTargets(ref state, ref random, true);
 				}
-				else if (inLine && !LineOfSightToTargetClear(ref state, targetEntity, ourPosition.ToF3())) {
+				else if (inAttackRange && !LineOfSightToTargetClear(ref state, targetEntity, targetPosition.ToF3())) {
 					if (state.IsOnTower) {
 						ResetUnitTargets(ref state, ref random, false);
 					}
-					else if (!canMove) {
-						RequestPath(ref state, targetPosition);
+					else if (!pathRequested) {
+						RequestPath(ref state, pathPosition);
 					}
 				}
-				else if (!state.InFight && inLine) {
+				else if (!state.InFight && inAttackRange) {
 					SetFight(ref state, ref random);
 				}
 				_unitFightStateAccessor.EndStateSwitch(state.Entity, ref state.FightState);

@@ -44,8 +44,8 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
                 out float targetDistanceSq,
                 out bool tooClose,
                 out bool inCastRange,
-                out bool targetReachable,
-                out bool inExtendedRange);
+                out bool inSearchRange,
+                out bool pathRequested);
 
             // Every path after BeginStateSwitch must reach EndStateSwitch. The early returns
             // further down call it themselves.
@@ -55,11 +55,11 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
             // has a known area, and the path point lies in that same area.
             if (state.InCast)
             {
-                if (!targetReachable)
+                if (!inSearchRange)
                 {
                     ResetUnitTargets(ref state, ref random, false);
                 }
-                else if (!inCastRange && !inExtendedRange)
+                else if (!inCastRange && !pathRequested)
                 {
                     if (state.IsOnTower ||
                         state.AreaId < 0 ||
@@ -81,7 +81,7 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
             {
                 ResetUnitTargets(ref state, ref random, false);
             }
-            else if (!inCastRange && !inExtendedRange)
+            else if (!inCastRange && !pathRequested)
             {
                 // If the path point is in another area, the target is kept and no path is
                 // requested on this pass.
@@ -119,18 +119,18 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
                 out bool tooClose,
                 out bool isBuilding,
                 out bool inAttackRange,
-                out bool targetReachable,
-                out bool inExtendedRange);
+                out bool inSearchRange,
+                out bool pathRequested);
 
             state.FightState = _unitFightStateAccessor.BeginStateSwitch(state.Entity);
 
             if (state.InFight)
             {
-                if (!targetReachable)
+                if (!inSearchRange)
                 {
                     ResetUnitTargets(ref state, ref random, false);
                 }
-                else if (!inAttackRange && !inExtendedRange)
+                else if (!inAttackRange && !pathRequested)
                 {
                     if (state.IsOnTower)
                     {
@@ -174,11 +174,11 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
                     }
                 }
             }
-            else if (!targetReachable)
+            else if (!inSearchRange)
             {
                 ResetUnitTargets(ref state, ref random, false);
             }
-            else if (!inAttackRange && !inExtendedRange)
+            else if (!inAttackRange && !pathRequested)
             {
                 if (state.IsOnTower ||
                     state.AreaId < 0 ||
@@ -281,7 +281,8 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
                     }
                 }
 
-                // In extended range only, the target is kept without starting the fight.
+                // Out of attack range with a path already requested, the target is kept without
+                // starting the fight.
                 if (inAttackRange)
                 {
                     SetFight(ref state, ref random);
