@@ -224,12 +224,12 @@ namespace UngodlyDNO
                     }
                 }
 
-                private void ResetUnitTargets(ref CurrentInfo state, ref Random random, bool withForceCastRest)
+                private void ResetUnitTargets(ref CurrentInfo state, ref Random random, bool withForceCastReset)
                 {
                     if (state.NeedTargetUpdate)
                         _bufferParallel.RemoveComponent<UpdateUnitTargetTask>(state.BatchIndex, state.Entity);
 
-                    if (withForceCastRest) state.FightState.RemoveState(UnitFightStates.CantUseForceAttack);
+                    if (withForceCastReset) state.FightState.RemoveState(UnitFightStates.CantUseForceAttack);
                     state.FightState.RemoveState(UnitFightStates.FightState
                         | UnitFightStates.InFight
                         | UnitFightStates.NavigationInProgress
@@ -352,12 +352,12 @@ namespace UngodlyDNO
                 private float UngScore(ref CurrentInfo state, Entity candidate, float distance, float searchRange)
                 {
                     var tune = _ungTune;
-                    var power = tune.CompFactor;
+                    var compensation = tune.CompFactor;
                     var score = 1f;
 
                     // Distance is taken as a fraction of the search range, with the range floored
                     // at 0.01. For example, 6 of 12 gives 0.5.
-                    score = UtilityCurves.Apply(score, UtilityCurves.Proximity, distance / math.max(searchRange, 0.01f), tune.WProx, power, 0.05f);
+                    score = UtilityCurves.Apply(score, UtilityCurves.Proximity, distance / math.max(searchRange, 0.01f), tune.WProx, compensation, 0.05f);
 
                     // The defaults leave hpFrac at 1, so a candidate without health data counts as
                     // full health.
@@ -377,7 +377,7 @@ namespace UngodlyDNO
                     }
                     // This is clamped to 0..1. For example, 30 of 120 gives 0.25.
                     var hpFrac = math.saturate(hp / math.max(maxHp, 0.001f));
-                    score = UtilityCurves.Apply(score, UtilityCurves.FinishOff, hpFrac, tune.WFinish, power);
+                    score = UtilityCurves.Apply(score, UtilityCurves.FinishOff, hpFrac, tune.WFinish, compensation);
 
                     var candidateIsUnit = _unitBaseDataRO.HasComponent(candidate);
                     if (candidateIsUnit && tune.WThreat > 0f)
@@ -386,7 +386,7 @@ namespace UngodlyDNO
                         var candDps  = candUnit.damage / math.max(candUnit.attackRate, 0.1f);
                         // The ratio stays in 0..1. For example, a candidate DPS of 30 against our
                         // 10 gives 0.75.
-                        score = UtilityCurves.Apply(score, UtilityCurves.Threat, candDps / math.max(candDps + state.UngMyDps, 0.001f), tune.WThreat, power);
+                        score = UtilityCurves.Apply(score, UtilityCurves.Threat, candDps / math.max(candDps + state.UngMyDps, 0.001f), tune.WThreat, compensation);
                     }
 
                     if (tune.WCounter > 0f && _ungHasArmorMatrix)
@@ -398,7 +398,7 @@ namespace UngodlyDNO
                         var matrixValue = matrixIndex >= 0 && matrixIndex < _ungArmorMatrix.Length ? _ungArmorMatrix[matrixIndex] : 1f;
                         // The matrix value is halved, so a multiplier of 2 reaches a curve input
                         // of 1. For example, 1.5 gives 0.75.
-                        score = UtilityCurves.Apply(score, UtilityCurves.Counter, matrixValue * 0.5f, tune.WCounter, power);
+                        score = UtilityCurves.Apply(score, UtilityCurves.Counter, matrixValue * 0.5f, tune.WCounter, compensation);
                     }
 
                     if (tune.UseIncoming)
@@ -415,14 +415,14 @@ namespace UngodlyDNO
                         var turnsToDie = incoming > 0.001f ? hp / incoming : 1000f;
                         // This maps time-to-die onto the curve input: 0.4 gives 0 and 2.0 gives 1.
                         // For example, hp 60 under incoming 50 gives 1.2 and an input of 0.5.
-                        score = UtilityCurves.Apply(score, UtilityCurves.Overkill, (turnsToDie - 0.4f) / 1.6f, tune.WOverkill, power);
+                        score = UtilityCurves.Apply(score, UtilityCurves.Overkill, (turnsToDie - 0.4f) / 1.6f, tune.WOverkill, compensation);
                     }
 
                     if (candidateIsUnit && tune.WPriority > 0f)
                     {
                         var candPowerLevel = _unitBaseDataRO[candidate].value.Value.powerLevel;
                         // For example, power level 10 gives 0.4, and 25 or more gives 1 or above.
-                        score = UtilityCurves.Apply(score, UtilityCurves.Priority, candPowerLevel / 25f, tune.WPriority, power);
+                        score = UtilityCurves.Apply(score, UtilityCurves.Priority, candPowerLevel / 25f, tune.WPriority, compensation);
                     }
 
                     // Stickiness is applied after all curves. For example, 0.2 makes the

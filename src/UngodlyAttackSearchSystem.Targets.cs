@@ -822,14 +822,14 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
                 // rangeUnitSearchRangeDelta farther than the current best. With a best of 8 and a
                 // delta of 2, a candidate at 10 still replaces it, so the pick is not strictly the
                 // nearest.
-                bool inInRange = distancePowTwo <= math.pow(minDistance + (extendSearchForRangeUnit ? state.UnitData.rangeUnitSearchRangeDelta : 0), 2);
+                bool withinBestDistance = distancePowTwo <= math.pow(minDistance + (extendSearchForRangeUnit ? state.UnitData.rangeUnitSearchRangeDelta : 0), 2);
                 bool targetIsNotBehindSiegeBase =
                     !isSwitchFromTarget ||
                     !state.IsMelee ||
                     state.IsWaveEnemy ||
                     _globalMap.GridTraversalFree(state.Position.xz, candidatePosition.xz);
                 // Passing the priority filter lets a candidate win regardless of distance.
-                if (atMaxRangeOffset && atMinRangeOffset && (filterPassed || inInRange) && targetIsNotBehindSiegeBase &&
+                if (atMaxRangeOffset && atMinRangeOffset && (filterPassed || withinBestDistance) && targetIsNotBehindSiegeBase &&
                     (returnFirstAvailable || LineOfSightToTargetClear(ref state, currentEntity, candidatePosition)))
                 {
                     foundUnit = currentEntity;
