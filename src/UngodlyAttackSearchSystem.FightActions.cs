@@ -84,8 +84,7 @@ namespace UngodlyDNO
 
                     if (state.HasPickableSpawnerOnDestroy)
                     {
-                        float3 position = state.Position;
-                        var spawnerPosition = position.xz.ToF3();
+                        var spawnerPosition = state.Position.xz.ToF3();
                         ref var pickableSpawn = ref state.PickableSpawnerOnDestroy.value.Value;
 
                         for (int i = 0; i < pickableSpawn.Length; i++)
