@@ -99,7 +99,7 @@ namespace UngodlyDNO
                     
                     // Speed multipliers stack multiplicatively. For example, a rate of 2 with rage
                     // at 0.5 and berserk at 0.8 gives 0.8. They must be applied before attackRate
-                    // is used at 143 and 148.
+                    // is used for the attack cooldown below.
                     if (_hasRageSkillData)
                     {
                         var rageSkill = new RageSkill();
@@ -151,8 +151,8 @@ namespace UngodlyDNO
                     if (_hasAttackCooldown)
                     {
                         // When a melee swing has started outside a fight, the cooldown is set to
-                        // the full attack rate. The check at 148 then does not see the unit as
-                        // mid-attack.
+                        // the full attack rate. The attack-in-progress check below then does not
+                        // see the unit as mid-attack.
                         if (jobData._attackCooldownDataRW[e].IsMeleeAttackStarted && !InFight)
                         {
                             var attackCooldown = jobData._attackCooldownDataRW[e];
@@ -552,9 +552,9 @@ namespace UngodlyDNO
                     {
                         UnitBaseData ud = UnitAffect.GetData(entities[i]);
                         // The estimate is damage per attack interval, with the divisor floored at
-                        // SEARCH_SIEGE_RADIUS so a zero rate cannot divide by zero. When the rate
+                        // 0.1 so a zero rate cannot divide by zero. When the rate
                         // is above the floor, damage 12 at rate 2 adds 6.
-                        Incoming.Add(target, ud.damage / math.max(ud.attackRate, SEARCH_SIEGE_RADIUS));
+                        Incoming.Add(target, ud.damage / math.max(ud.attackRate, 0.1f));
                     }
                     catch (Exception ex) { UngodlyStats.Fail(ref UngodlyStats.AiErrors, ex); }
                 }

@@ -22,9 +22,8 @@ namespace UngodlyDNO
             /// </summary>
             private bool LineOfSightToTargetClear(ref CurrentInfo state, Entity targetEntity, float3 targetPosition)
             {
-                var s = state;
                 var heightPoint = new float3(0, 0, 0);
-                if (!s.IsMelee && !_buildingBaseDataRO.HasComponent(targetEntity))
+                if (!state.IsMelee && !_buildingBaseDataRO.HasComponent(targetEntity))
                 {
                     float2 from = targetPosition.xz;
                     var delta = from - state.Position.xz;
@@ -411,8 +410,7 @@ namespace UngodlyDNO
                         continue;
                     }
 
-                    var selectedTargetPosition = _translationDataRO[unit].Value.xz;
-                    foundTargetPosition = selectedTargetPosition;
+                    foundTargetPosition = _translationDataRO[unit].Value.xz;
                     foundTargetDistanceSq = math.distancesq(foundTargetPosition, state.Position.xz);
                     return true;
                 }
@@ -467,8 +465,7 @@ namespace UngodlyDNO
                         continue;
                     }
 
-                    var selectedTargetPosition = _translationDataRO[unit].Value.xz;
-                    foundTargetPosition = selectedTargetPosition;
+                    foundTargetPosition = _translationDataRO[unit].Value.xz;
                     foundTargetDistanceSq = math.distancesq(foundTargetPosition, state.Position.xz);
                     return true;
                 }
@@ -691,10 +688,10 @@ namespace UngodlyDNO
                     !(!state.InHold || state.InAttackInMove || state.InForceCast(skillType) || state.InPatrol || state.InForceAttack) ||
                     (
                         state.NavigationAgentStatus.RequestInProgress &&
-                        math.distancesq(state.NavigationAgentTarget.RequestPosition, targetMovePosition) <= 1) ||
+                        math.distancesq(state.NavigationAgentTarget.RequestPosition, targetMovePosition) <= TARGET_MOVE_DELTA_SQUARED) ||
                     (
                         state.NavigationAgentStatus.CurrentStatus == EnumsStorage.PathRequestStatus.Canceled &&
-                        math.distancesq(state.NavigationAgentTarget.TargetPosition, targetMovePosition) <= 1);
+                        math.distancesq(state.NavigationAgentTarget.TargetPosition, targetMovePosition) <= TARGET_MOVE_DELTA_SQUARED);
             }
 
             /// <summary>
@@ -722,7 +719,7 @@ namespace UngodlyDNO
                     var isGate = _gateStateDataRO.HasComponent(targetEntity);
                     // A building is measured at the closest point of its bounds expanded by
                     // BOUNDS_OFFSET, not at its centre.
-                    rect = (float4)_buildingBaseDataRO[targetEntity].currentMapWorldBounds + BOUNDS_OFFSET;
+                    rect = _buildingBaseDataRO[targetEntity].currentMapWorldBounds + BOUNDS_OFFSET;
                     targetRawPosition = UtilityMethods.ClosestPointOnRect(rect, state.Position.xz);
                     targetAreaId = _globalMap.GetAreaIdByPosition(targetRawPosition);
 
@@ -749,7 +746,7 @@ namespace UngodlyDNO
                     // area, aims at the bounds point closest to where it will stand.
                     if (!state.IsMelee && !state.IsEnemy && state.InForceAttack && math.any(_globalMap.GetBuildingEdgePoints(_buildingBaseDataRO[targetEntity].currentMapWorldBounds, out float2x4 _, out int4 _, out int4 _, state.AreaId)))
                     {
-                        rect = (float4)_buildingBaseDataRO[targetEntity].currentMapWorldBounds + BOUNDS_OFFSET;
+                        rect = _buildingBaseDataRO[targetEntity].currentMapWorldBounds + BOUNDS_OFFSET;
                         targetRawPosition = UtilityMethods.ClosestPointOnRect(rect, targetMovePosition);
                     }
                 }
@@ -787,10 +784,10 @@ namespace UngodlyDNO
                     !(!state.InHold || state.InAttackInMove || state.HasInForceCast || state.InPatrol || state.InForceAttack) ||
                     (
                         state.NavigationAgentStatus.RequestInProgress &&
-                        math.distancesq(state.NavigationAgentTarget.RequestPosition, targetMovePosition) <= 1) ||
+                        math.distancesq(state.NavigationAgentTarget.RequestPosition, targetMovePosition) <= TARGET_MOVE_DELTA_SQUARED) ||
                     (
                         state.NavigationAgentStatus.CurrentStatus == EnumsStorage.PathRequestStatus.Canceled &&
-                        math.distancesq(state.NavigationAgentTarget.TargetPosition, targetMovePosition) <= 1);
+                        math.distancesq(state.NavigationAgentTarget.TargetPosition, targetMovePosition) <= TARGET_MOVE_DELTA_SQUARED);
             }
 
             void SetCast(ref CurrentInfo state, float2 targetPosition, EnumsStorage.UnitSkillType skillType)

@@ -44,8 +44,8 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
                 out float targetDistanceSq,
                 out bool tooClose,
                 out bool inCastRange,
-                out bool targetReachable,
-                out bool inExtendedRange);
+                out bool inSearchRange,
+                out bool pathRequested);
 
             // Every path after BeginStateSwitch must reach EndStateSwitch. The early returns
             // further down call it themselves.
@@ -55,11 +55,11 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
             // has a known area, and the path point lies in that same area.
             if (state.InCast)
             {
-                if (!targetReachable)
+                if (!inSearchRange)
                 {
                     ResetUnitTargets(ref state, ref random, false);
                 }
-                else if (!inCastRange && !inExtendedRange)
+                else if (!inCastRange && !pathRequested)
                 {
                     if (state.IsOnTower ||
                         state.AreaId < 0 ||
@@ -81,7 +81,7 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
             {
                 ResetUnitTargets(ref state, ref random, false);
             }
-            else if (!inCastRange && !inExtendedRange)
+            else if (!inCastRange && !pathRequested)
             {
                 // If the path point is in another area, the target is kept and no path is
                 // requested on this pass.
@@ -119,18 +119,18 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
                 out bool tooClose,
                 out bool isBuilding,
                 out bool inAttackRange,
-                out bool targetReachable,
-                out bool inExtendedRange);
+                out bool inSearchRange,
+                out bool pathRequested);
 
             state.FightState = _unitFightStateAccessor.BeginStateSwitch(state.Entity);
 
             if (state.InFight)
             {
-                if (!targetReachable)
+                if (!inSearchRange)
                 {
                     ResetUnitTargets(ref state, ref random, false);
                 }
-                else if (!inAttackRange && !inExtendedRange)
+                else if (!inAttackRange && !pathRequested)
                 {
                     if (state.IsOnTower)
                     {
@@ -168,17 +168,17 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
                             false, UnitSkillType.None, true) &&
                         nearUnit != target &&
                         nearUnitDistanceSq <= math.pow(
-                            _unitSizeBaseDataRO[nearUnit].value.Value.radius + 5f + state.UnitSizeData.radius, 2))
+                            _unitSizeBaseDataRO[nearUnit].value.Value.radius + SWITCH_MAX_DISTANCE + state.UnitSizeData.radius, 2))
                     {
                         SetFightTarget(nearUnit, nearUnitDistanceSq, nearUnitPosition, ref state, ref random);
                     }
                 }
             }
-            else if (!targetReachable)
+            else if (!inSearchRange)
             {
                 ResetUnitTargets(ref state, ref random, false);
             }
-            else if (!inAttackRange && !inExtendedRange)
+            else if (!inAttackRange && !pathRequested)
             {
                 if (state.IsOnTower ||
                     state.AreaId < 0 ||
@@ -249,7 +249,7 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
                     if (unitFound)
                     {
                         switchDistanceSq = state.IsMelee
-                            ? math.pow(_unitSizeBaseDataRO[unit].value.Value.radius + 5f + state.UnitSizeData.radius, 2)
+                            ? math.pow(_unitSizeBaseDataRO[unit].value.Value.radius + SWITCH_MAX_DISTANCE + state.UnitSizeData.radius, 2)
                             : math.min(SWITCH_MAX_DISTANCE_RANGE_SQ, state.AttackSearchRangeMaxSq);
                     }
 
@@ -271,7 +271,7 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
                          UngRangedPrefers(ref state, unit, unitDistanceSq, target, targetDistanceSq, isBuilding)) ||
                         (state.IsMelee &&
                          unitDistanceSq <= math.pow(
-                             _unitSizeBaseDataRO[unit].value.Value.radius + 5f + state.UnitSizeData.radius, 2));
+                             _unitSizeBaseDataRO[unit].value.Value.radius + SWITCH_MAX_DISTANCE + state.UnitSizeData.radius, 2));
 
                     if (switchToUnit)
                     {
@@ -281,7 +281,8 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
                     }
                 }
 
-                // In extended range only, the target is kept without starting the fight.
+                // Out of attack range with a path already requested, the target is kept without
+                // starting the fight.
                 if (inAttackRange)
                 {
                     SetFight(ref state, ref random);
@@ -521,7 +522,7 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
 
                 // Distance is taken to the nearest point of the padded building bounds, so a large
                 // building counts as in range once its edge is near.
-                float4 bounds = (float4)_buildingBaseDataRO[currentEntity].currentMapWorldBounds + BOUNDS_OFFSET;
+                float4 bounds = _buildingBaseDataRO[currentEntity].currentMapWorldBounds + BOUNDS_OFFSET;
                 float2 closestPoint = ClosestPointOnRect(bounds, state.Position.xz);
                 float2 targetPoint = closestPoint;
                 float distanceSq = math.distancesq(state.Position.xz, targetPoint);
@@ -685,7 +686,7 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
             if (isSwitchFromTarget)
             {
                 searchRangeMax = state.IsMelee
-                    ? state.UnitSizeData.radius + 5f
+                    ? state.UnitSizeData.radius + SWITCH_MAX_DISTANCE
                     : math.min(SWITCH_MAX_DISTANCE_RANGE, state.AttackSearchRangeMax);
             }
 
@@ -742,8 +743,7 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
             float minDistance = float.MaxValue;
             float waveMeleeCandidateEnemyRadius = float.MaxValue;
 
-            SearchJob.CurrentInfo copyState = state;
-            bool applyWaveMeleeLineSearch = copyState.IsWaveEnemy && copyState.IsMelee && !returnFirstAvailable;
+            bool applyWaveMeleeLineSearch = state.IsWaveEnemy && state.IsMelee && !returnFirstAvailable;
 
             map.BeginIterateParallel(state.Position.xz, searchRangeMax, searchRangeMin, _nativeThreadIndex);
 
@@ -822,14 +822,14 @@ public partial class UngodlyAttackSearchSystem : SystemBaseSimulation
                 // rangeUnitSearchRangeDelta farther than the current best. With a best of 8 and a
                 // delta of 2, a candidate at 10 still replaces it, so the pick is not strictly the
                 // nearest.
-                bool inInRange = distancePowTwo <= math.pow(minDistance + (extendSearchForRangeUnit ? state.UnitData.rangeUnitSearchRangeDelta : 0), 2);
+                bool withinBestDistance = distancePowTwo <= math.pow(minDistance + (extendSearchForRangeUnit ? state.UnitData.rangeUnitSearchRangeDelta : 0), 2);
                 bool targetIsNotBehindSiegeBase =
                     !isSwitchFromTarget ||
                     !state.IsMelee ||
                     state.IsWaveEnemy ||
                     _globalMap.GridTraversalFree(state.Position.xz, candidatePosition.xz);
                 // Passing the priority filter lets a candidate win regardless of distance.
-                if (atMaxRangeOffset && atMinRangeOffset && (filterPassed || inInRange) && targetIsNotBehindSiegeBase &&
+                if (atMaxRangeOffset && atMinRangeOffset && (filterPassed || withinBestDistance) && targetIsNotBehindSiegeBase &&
                     (returnFirstAvailable || LineOfSightToTargetClear(ref state, currentEntity, candidatePosition)))
                 {
                     foundUnit = currentEntity;
